@@ -16,6 +16,25 @@ namespace Quest.DatabaseReader.SqlServer.PL
 
         private WeakReference m_sysfiles1;
 
+        /// <summary>
+        /// Object ids of the system tables the readers ask for.
+        /// </summary>
+        public static class InternalTables
+        {
+            public const int SysObjects = 1;
+            public const int SysIndexes = 2;
+            public const int SysColumns = 3;
+            public const int SysUsers = 10;
+            public const int SysRSCols2005 = (int)SystemTableID_2008.sysrscols;
+            public const int SysRowsetsCols2005 = (int)SystemTableID_2005.sysrowsetcolumns;
+            public const int SysHobts2005 = (int)SystemTableID_2005.sysrowsets;
+            public const int SysAllocUnits2005 = (int)SystemTableID_2005.sysallocunits;
+            public const int SysHobtColumns2005 = (int)SystemTableID_2005.syshobtcolumns;
+            public const int SysObjects2005 = (int)SystemTableID_2005.sysschobjs;
+            public const int SysColumns2005 = (int)SystemTableID_2005.syscolpars;
+            public const int SysClsObjs2005 = (int)SystemTableID_2005.sysclsobjs;
+        }
+
         protected SystemTables(IPageReader reader)
         {
             m_reader = reader;

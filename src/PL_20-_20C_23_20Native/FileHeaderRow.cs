@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using ColumnTypes = Quest.DatabaseReader.SqlServer.PL.ColumnType;
 
 namespace Quest.DatabaseReader.SqlServer.PL
 {

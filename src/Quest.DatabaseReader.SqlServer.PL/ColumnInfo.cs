@@ -77,6 +77,20 @@ namespace Quest.DatabaseReader.SqlServer.PL
 		/// <param name="typestat">Type status of the column.</param>
 		/// <param name="lengthx">The length of the column in bytes.</param>
 		/// <param name="offset">The byte offset in the record of the column value.</param>
+		public ColumnInfo(string name, int id, int xtype, int typestat, int lengthx, int offset)
+		{
+			Init_Schema(name, id, xtype, typestat, lengthx, offset, 0, 0, 0);
+		}
+
+		/// <summary>
+		/// Constructor
+		/// </summary>
+		/// <param name="name">The name of the column.</param>
+		/// <param name="id">The ID number of the column.</param>
+		/// <param name="xtype">The type of the column.</param>
+		/// <param name="typestat">Type status of the column.</param>
+		/// <param name="lengthx">The length of the column in bytes.</param>
+		/// <param name="offset">The byte offset in the record of the column value.</param>
 		/// <param name="bitpos">The bit position within the offset byte.</param>
 		/// <param name="precision">The precision of the column in bits</param>
 		/// <param name="scale">The number of digits to the right of the decimal point.</param>

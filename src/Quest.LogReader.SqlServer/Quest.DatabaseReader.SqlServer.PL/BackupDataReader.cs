@@ -4,6 +4,7 @@ using System.Data;
 using System.Text;
 using System.Runtime.InteropServices;
 using Quest.DatabaseReader.SqlServer.PL.Memory;
+using Quest.DatabaseReader.SqlServer.SLS;
 using System.Collections.Generic;
 
 namespace Quest.DatabaseReader.SqlServer.PL

@@ -19,7 +19,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 string path = Assembly.GetExecutingAssembly().Location;
 
-                FileInfo fi = new FileInfo(path);
+                System.IO.FileInfo fi = new System.IO.FileInfo(path);
 
                 path = Path.Combine(fi.Directory.FullName, string.Format("Quest.LogReader.SqlServer.SLS_{0}.dll", Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE", EnvironmentVariableTarget.Process)));
                 Console.WriteLine(path);

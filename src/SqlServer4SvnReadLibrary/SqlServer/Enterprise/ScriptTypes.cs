@@ -1,0 +1,111 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Quest.DatabaseReader.SqlServer.PL
+{
+    /// <summary>
+    /// Index status bits (sysidxstats.status).
+    /// </summary>
+    [Flags]
+    public enum IndexStatus
+    {
+        IND_DPKEYS = 0x1,
+        IND_INDEX = 0x2,
+        IND_CLUST = 0x4,
+        IND_UNIQUE = 0x8,
+        IND_PADINDEX = 0x10,
+        IND_PRIMARY = 0x20,
+        IND_UNIQUE_CO = 0x40,
+        IND_HYPOTHETICAL = 0x100,
+        IND_ROWLOCK = 0x200,
+        IND_PAGELOCK = 0x400,
+        IND_CREATE_STATS = 0x10000,
+        IND_STAT_AUTO_CRT = 0x20000,
+        IND_STAT_NORECOMP = 0x1000000,
+    }
+
+    /// <summary>
+    /// Index types (sysidxstats.type).
+    /// </summary>
+    public enum IndexType
+    {
+        HEAP = 0,
+        CLUSTERED = 1,
+        NONCLUSTERED = 2,
+        XML = 3,
+    }
+
+    /// <summary>
+    /// XML index types.
+    /// </summary>
+    public enum XmlIndexType
+    {
+        NONE = 0,
+        PRIMARY = 1,
+        PATH = 2,
+        VALUE = 3,
+        PROPERTY = 4,
+    }
+
+    /// <summary>
+    /// Key column status bits.
+    /// </summary>
+    [Flags]
+    public enum KeyStatus
+    {
+        DESC_KEY = 0x4,
+        INCLUDED = 0x10,
+    }
+
+    /// <summary>
+    /// An entry of sysindexes.keys (SQL Server 2000).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct KEYINFO
+    {
+        public byte Type;
+        public Int16 Offset;
+        public byte BitPos;
+        public Int16 KeyStatus;
+        public Int16 Colid;
+    }
+
+    /// <summary>
+    /// Classes of syssingleobjrefs rows.
+    /// </summary>
+    public enum ClassType
+    {
+        FK = 3,
+        FK_MULTI = 4,
+        RK_MULTI = 5,
+    }
+
+    /// <summary>
+    /// Object ids of the 2005/2008 system tables under their 2000 names.
+    /// </summary>
+    public static class SystemTableId
+    {
+        public const int syscomments = (int)SystemTableID_2005.sysobjvalues;
+        public const int sysobjects = (int)SystemTableID_2005.sysschobjs;
+        public const int syscolumns = (int)SystemTableID_2005.syscolpars;
+        public const int sysschemas = (int)SystemTableID_2005.sysclsobjs;
+        public const int systypes = (int)SystemTableID_2005.sysscalartypes;
+        public const int syscompdeps = (int)SystemTableID_2005.syssingleobjrefs;
+        public const int sysidxstatcols = (int)SystemTableID_2005.sysiscols;
+        public const int sysidxstats = (int)SystemTableID_2005.sysidxstats;
+    }
+
+    /// <summary>
+    /// Object ids of the SQL Server 2000 system tables.
+    /// </summary>
+    public static class SystemObjectIndex
+    {
+        public const int Object = 1;
+        public const int Index2000 = 2;
+        public const int Column = 3;
+        public const int UserType = 4;
+        public const int Comment2000 = 6;
+        public const int Users = 10;
+        public const int References = 14;
+    }
+}
