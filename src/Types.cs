@@ -66,8 +66,8 @@ namespace Quest.DatabaseReader.SqlServer.PL
 	/// </summary>
 	public enum DBComplexColumnType : ushort
 	{
-		Empty = 0,
-		TextPointer = 0xffff,
+		TextPointer = 0,
+		Empty = 0xffff,
 		BlobRoot = 2,
 		MaxRoot = 4,
 		BackPointer = 0x400,

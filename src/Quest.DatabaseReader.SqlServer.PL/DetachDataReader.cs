@@ -62,9 +62,12 @@ namespace Quest.DatabaseReader.SqlServer.PL
 						Byte[] buff=new Byte[8192];
 						m_stream.Read(buff, 0, 8192);
 						Page page = new Page(buff);
-						FileHeaderRow fileHeader = new FileHeaderRow(page.GetRow(0));
-						m_type = fileHeader.FileType;
-						m_fileId = fileHeader.FileID;
+						if (page.Header.Type == PageType.FILEHEADER_PAGE)
+						{
+							FileHeaderRow fileHeader = new FileHeaderRow(page.GetRow(0));
+							m_type = fileHeader.FileType;
+							m_fileId = fileHeader.FileID;
+						}
 					}
 					catch
 					{

@@ -9,8 +9,11 @@ namespace Quest.DatabaseReader.SqlServer.PL
     public class BlobNodeRow : PageRow
     {
         private const int c_typeOffset = 12;
-        private const int c_linksOffset = 24;
-        private const int c_linkSize = 12;
+        private const int c_dataOffset = 14;
+        private const int c_rootLinksOffset = 24;
+        private const int c_rootLinkSize = 12;
+        private const int c_internalLinksOffset = 20;
+        private const int c_internalLinkSize = 16;
 
         public BlobNodeRow(PageRow pageRow)
             : base(pageRow)
@@ -40,17 +43,12 @@ namespace Quest.DatabaseReader.SqlServer.PL
                         return DataReader.ReadInt16(this.Data, this.Offset + 14);
 
                     case BlobNodeType.BLB_LARGE_DATA:
-                        return this.Length - 14;
+                        return DataReader.ReadInt16(this.Data, this.Offset + 2) - c_dataOffset;
 
                     case BlobNodeType.BLB_LARGE_INTERNAL:
                     case BlobNodeType.LARGE_ROOT_2:
                     case BlobNodeType.LARGE_ROOT_5:
-                    {
-                        int count = LinkCount;
-                        if (count == 0)
-                            return 0;
-                        return DataReader.ReadInt32(this.Data, this.Offset + c_linksOffset + (count - 1) * c_linkSize);
-                    }
+                        return LinkCount == 0 ? 0 : getLinkEnd(LinkCount - 1);
 
                     default:
                         return 0;
@@ -70,7 +68,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                     return true;
 
                 case BlobNodeType.BLB_LARGE_DATA:
-                    stream.Write(this.Data, this.Offset + 14, (int)DataSize);
+                    stream.Write(this.Data, this.Offset + c_dataOffset, (int)DataSize);
                     return true;
 
                 case BlobNodeType.BLB_LARGE_INTERNAL:
@@ -80,9 +78,8 @@ namespace Quest.DatabaseReader.SqlServer.PL
                     long written = 0;
                     for (int i = 0; i < LinkCount; i++)
                     {
-                        int link = this.Offset + c_linksOffset + i * c_linkSize;
-                        long end = DataReader.ReadInt32(this.Data, link);
-                        RECORD_ID child = (RECORD_ID)DataReader.ReadStruct(this.Data, link + 4, typeof(RECORD_ID));
+                        long end = getLinkEnd(i);
+                        RECORD_ID child = getLink(i);
                         PageRow childRow = reader.GetRow(child);
                         if (childRow == null)
                             return false;
@@ -103,6 +100,25 @@ namespace Quest.DatabaseReader.SqlServer.PL
                 default:
                     return false;
             }
+        }
+
+        private bool IsInternal
+        {
+            get { return NodeType == BlobNodeType.BLB_LARGE_INTERNAL; }
+        }
+
+        // the end offset of the data under link i: int32 in a root, int64 in an internal node
+        private long getLinkEnd(int i)
+        {
+            if (IsInternal)
+                return (long)DataReader.ReadInt64(this.Data, this.Offset + c_internalLinksOffset + i * c_internalLinkSize);
+            return DataReader.ReadInt32(this.Data, this.Offset + c_rootLinksOffset + i * c_rootLinkSize);
+        }
+
+        private RECORD_ID getLink(int i)
+        {
+            int offset = IsInternal ? c_internalLinksOffset + i * c_internalLinkSize + 8 : c_rootLinksOffset + i * c_rootLinkSize + 4;
+            return (RECORD_ID)DataReader.ReadStruct(this.Data, this.Offset + offset, typeof(RECORD_ID));
         }
     }
 }
