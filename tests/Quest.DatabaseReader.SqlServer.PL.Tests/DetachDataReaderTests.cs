@@ -142,6 +142,15 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
         }
 
         [Fact]
+        public void ReadsNTextAndImageBlobsOfAnUpgradedFile()
+        {
+            DetachDataReader reader = open("sql2008r2_northwind_upgraded.mdf");
+            DataRow beverages = reader.ReadTable("Categories").Rows[0];
+            Assert.Equal("Soft drinks, coffees, teas, beers, and ales", reader.ReadBlob((BlobPointer)beverages["Description"]));
+            Assert.Equal(10746, ((byte[])reader.ReadBlob((BlobPointer)beverages["Picture"])).Length);
+        }
+
+        [Fact]
         public void ReadsSystemAndUserTablesOfTheCatalog()
         {
             DetachDataReader reader = open("sql2008_pubs.mdf");
