@@ -192,8 +192,7 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
             // the first page of a log file says it is a log file
             string log = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ldf");
             byte[] page = new byte[8192];
-            using (FileStream mdf = File.OpenRead(TestData.Path("sql2008_pubs.mdf")))
-                mdf.Read(page, 0, page.Length);
+            Array.Copy(File.ReadAllBytes(TestData.Path("sql2008_pubs.mdf")), page, page.Length);
             PageRow header = new Page(page).GetRow(0);
             DataReader.WriteInt16(page, header.Offset + 4, 2);
             File.WriteAllBytes(log, page);
