@@ -60,7 +60,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                     // Fixed length mode
                     return DataReader.ReadSqlValue(
                         m_data, m_offset + key.KeyOffset,
-                        key.KeyBitpos, key.Length, key.Xtype,
+                        key.KeyBitpos, key.LengthX, key.Xtype,
                         key.Precision, key.Scale, key.CollationId);
                 }
                 else if (key.KeyOffset < 0)
