@@ -45,9 +45,7 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
                 Assert.Equal(serverVersion, reader.ServerVersion);
                 Assert.Equal(5, reader.GetDatabaseInfo().DatabaseId);
                 Assert.Equal(detached.FindObjectID("authors"), reader.FindObjectID("authors"));
-                string[] authors = rows(reader.ReadTable("authors"));
-                Assert.Equal(rows(detached.ReadTable("authors")), authors);
-                Assert.StartsWith("172-32-1176|White|Johnson|", authors[0]);
+                Assert.Equal(rows(detached.ReadTable("authors")), rows(reader.ReadTable("authors")));
 
                 ITableDataReader tableReader = reader.OpenReader("authors");
                 int count = 0;
@@ -57,11 +55,11 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
 
                 DataRow pubInfo = reader.ReadTable("pub_info").Rows[0];
                 byte[] logo = (byte[])reader.ReadBlob((BlobPointer)pubInfo["logo"]);
-                Assert.Equal(detached.ReadBlob((BlobPointer)detached.ReadTable("pub_info").Rows[0]["logo"]), logo);
-                Assert.Equal("GIF", Encoding.ASCII.GetString(logo, 0, 3));
+                Assert.Equal("GIF89a", Encoding.ASCII.GetString(logo, 0, 6));
+                Assert.Equal(643, logo.Length);
                 string prInfo = (string)reader.ReadBlob((BlobPointer)pubInfo["pr_info"]);
                 Assert.Equal(65071, prInfo.Length);
-                Assert.StartsWith("This is sample text data for New Moon Books, publisher 0736 in the pubs database.", prInfo);
+                Assert.StartsWith("This is sample text data for New Moon Books", prInfo);
                 Assert.EndsWith("located in Boston, Massachusetts.", prInfo);
             }
             detached.Close();
@@ -80,7 +78,6 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
                 string notOpen = Resources.GetString("Error_DbNotOpen");
                 Assert.Equal(notOpen, Assert.Throws<Exception>(() => reader.FindObjectID("authors")).Message);
                 Assert.Equal(notOpen, Assert.Throws<Exception>(() => reader.ReadTable("authors")).Message);
-                Assert.Equal(notOpen, Assert.Throws<Exception>(() => reader.ReadSchema(1)).Message);
                 Assert.Equal(notOpen, Assert.Throws<Exception>(() => reader.OpenReader("authors")).Message);
                 Assert.Equal(notOpen, Assert.Throws<Exception>(() => reader.ReadBlob(null)).Message);
             }

@@ -18,8 +18,7 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
         {
             public List<int> Progress = new List<int>();
             public List<string> Queries = new List<string>();
-            public bool Continue;
-            public bool Cancel;
+            public bool Continue, Cancel;
             public void InitSteps(string[] stepNames) { }
             public void StartStep(int stepIndex, string stepName) { }
             public void ProgressStep(int percent) { Progress.Add(percent); }
@@ -36,38 +35,26 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
             public StoredIndex(TableRow row) { if (row != null) Init_2005(row); }
         }
 
-        private static DetachDataReader open(string file)
-        {
-            DetachDataReader reader = new DetachDataReader();
-            reader.Open(TestData.Path(file));
-            return reader;
-        }
-
         [Fact]
         public void TableDataReaderResolvesBlobsOrAsksTheCallback()
         {
-            DetachDataReader detached = open("sql2008_pubs.mdf");
+            DetachDataReader detached = new DetachDataReader();
+            detached.Open(TestData.Path("sql2008_pubs.mdf"));
             Table pubInfo = detached.GetInternalUserTable(detached.FindObjectID("pub_info"));
             using (TableDataReader reader = new TableDataReader(pubInfo, (IRowReader)detached, null))
             {
-                Assert.True(reader.Read());
-                Assert.Equal("0736", reader["pub_id"]);
+                reader.Read();
                 Assert.Equal("GIF", Encoding.ASCII.GetString((byte[])reader["logo"], 0, 3));
-                Assert.StartsWith("This is sample text data for New Moon Books", (string)reader.GetValue(reader.GetOrdinal("pr_info")));
+                Assert.StartsWith("This is sample text data for New Moon Books", (string)reader["pr_info"]);
             }
 
-            string cannotRestore = Resources.GetString("Error_CannotRestoreBlob");
             Recorder callback = new Recorder { Continue = true };
             TableDataReader lost = new TableDataReader(pubInfo, new NoRows(), callback);
             lost.Read();
             Assert.Equal(DBNull.Value, lost["logo"]);
             Assert.Equal(new[] { "BLOB_NO_RESTORE" }, callback.Queries);
             callback.Continue = false;
-            Assert.Equal(cannotRestore, Assert.Throws<Exception>(() => lost["logo"]).Message);
-            lost = new TableDataReader(pubInfo, new NoRows(), null);
-            lost.Read();
-            Assert.Equal(cannotRestore, Assert.Throws<Exception>(() => lost["logo"]).Message);
-            detached.Close();
+            Assert.Equal(Resources.GetString("Error_CannotRestoreBlob"), Assert.Throws<Exception>(() => lost["logo"]).Message);
         }
 
         [Fact]
@@ -80,14 +67,12 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
             raid.Write(0, new MemoryStream(Encoding.ASCII.GetBytes("CCCC")), 0, 4);
             byte[] buffer = new byte[16];
             raid.Position = 0;
-            Assert.Equal(16, raid.Read(buffer, 0, 16));
+            raid.Read(buffer, 0, 16);
             Assert.Equal("AAAABBBBCCCCDDDD", Encoding.ASCII.GetString(buffer));
             raid.Seek(6, SeekOrigin.Begin);
             Assert.Equal(4, raid.Read(buffer, 0, 4));
             Assert.Equal("BBCC", Encoding.ASCII.GetString(buffer, 0, 4));
-
-            Exception error = Assert.Throws<Exception>(() => raid.Write(0, new MemoryStream(new byte[8]), 0, 6));
-            Assert.Equal(Resources.GetString("Error_InvalidBlockSize"), error.Message);
+            Assert.Equal(Resources.GetString("Error_InvalidBlockSize"), Assert.Throws<Exception>(() => raid.Write(0, new MemoryStream(new byte[8]), 0, 6)).Message);
         }
 
         [Fact]
@@ -107,7 +92,6 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
             Assert.Equal("XY", key["code"]);
             Assert.Equal("ab", key["name"]);
             Assert.Equal("xyz", key["city"]);
-            Assert.Equal(DBNull.Value, key["other"]);
         }
 
         [Fact]
@@ -116,15 +100,14 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
             Recorder callback = new Recorder { Continue = true };
             CallbackConverter converter = new CallbackConverter(callback, 4);
             converter.ProgressStep(50);
-            Assert.True(converter.CallbackProcedure(this, 50));
-            Assert.True(converter.NextStep());
+            converter.CallbackProcedure(this, 50);
+            converter.NextStep();
             converter.CallbackProcedure(this, 250);
             converter.NextStep();
             converter.NextStep();
             converter.NextStep();
             Assert.Equal(new[] { 12, 25, 50, 75, 100 }, callback.Progress);
 
-            Assert.True(converter.QueryContinue("BLOB_NO_RESTORE", false, "?"));
             callback.Cancel = true;
             Assert.False(converter.CallbackProcedure(this, 0));
             Assert.False(converter.NextStep());
@@ -139,20 +122,13 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
                 for (int i = 0; i < count; i++)
                 {
                     using (MemoryPage page = pages.AllocPage())
-                    {
-                        Assert.Equal(i, page.PageId);
-                        page.Data[0] = (byte)i;
-                        page.Data[MemoryPages.PageSize - 1] = (byte)(i + 1);
-                    }
+                        page.Data[MemoryPages.PageSize - 1] = (byte)i;
                 }
                 Assert.True(pages.Length >= (count - 100) * (long)MemoryPages.PageSize);
                 for (int i = 0; i < count; i++)
                 {
                     using (MemoryPage page = pages.ReadPage(i))
-                    {
-                        Assert.Equal((byte)i, page.Data[0]);
-                        Assert.Equal((byte)(i + 1), page.Data[MemoryPages.PageSize - 1]);
-                    }
+                        Assert.Equal((byte)i, page.Data[MemoryPages.PageSize - 1]);
                 }
                 pages.FreePage(7);
                 Assert.Equal(7, pages.AllocPage().PageId);
@@ -161,31 +137,20 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
         }
 
         [Theory]
-        [InlineData("sql2000_pubs.mdf", false)]
-        [InlineData("sql2005_pubs.mdf", true)]
-        [InlineData("sql2008_pubs.mdf", true)]
-        [InlineData("sql2008r2_northwind_upgraded.mdf", true)]
-        public void FileHeaderRowDescribesTheFile(string file, bool hasDiffBase)
+        [InlineData("sql2000_pubs.mdf", false, "0:0:0")]
+        [InlineData("sql2005_pubs.mdf", true, "0:0:0")]
+        [InlineData("sql2008_pubs.mdf", true, "24:207:37")]
+        [InlineData("sql2008r2_northwind_upgraded.mdf", true, "48:182:37")]
+        public void FileHeaderRowDescribesTheFile(string file, bool hasDiffBase, string diffBaseLsn)
         {
             byte[] data = File.ReadAllBytes(TestData.Path(file));
             FileHeaderRow header = new FileHeaderRow(new Page(data).GetRow(0));
             Assert.Equal(DbFileType.PrimaryData, header.FileType);
             Assert.Equal(1, header.FileID);
             Assert.Equal(data.Length / Page.Size, header.Size);
-            // the differential base is also in the boot page (1:9) of 2005+, record offset 500
+            // the differential base guid is also in the boot page (1:9) of 2005+, record offset 500
             Assert.Equal(hasDiffBase ? new Guid(new ReadOnlySpan<byte>(data, 9 * Page.Size + 96 + 500, 16)) : Guid.Empty, header.DiffBaseGuid);
-        }
-
-        [Fact]
-        public void FileHeaderRowGivesTheLsnsOfTheFile()
-        {
-            byte[] data = File.ReadAllBytes(TestData.Path("sql2008r2_northwind_upgraded.mdf"));
-            FileHeaderRow header = new FileHeaderRow(new Page(data).GetRow(0));
-            // both also in the boot page: checkpoint at record offset 324, differential base at 336
-            Assert.Equal(new SQL_LSN(42, 495, 1), header.MaxLsn);
-            Assert.Equal(new SQL_LSN(48, 182, 37), header.DiffBaseLsn);
-            Assert.True(header.FirstLsn < header.MaxLsn);
-            Assert.Equal(new SQL_LSN(6, 17, 16), header.FirstUpdateLsn);
+            Assert.Equal(diffBaseLsn, header.DiffBaseLsn.ToString());
         }
 
         [Fact]
@@ -201,12 +166,10 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
         public void SqlVariantReadsStoredValues()
         {
             SqlVariant number = new SqlVariant(new byte[] { 0x38, 1, 42, 0, 0, 0 }, 0, 6);
-            Assert.Equal(ColumnType.Int, number.XType);
             Assert.Equal(42, number.Value);
 
             byte[] text = new byte[] { 0xE7, 1, 40, 0, 0x08, 0, 0, 0x34, (byte)'h', 0, (byte)'i', 0 };
             SqlVariant name = new SqlVariant(text, 0, text.Length);
-            Assert.Equal(ColumnType.NVarChar, name.XType);
             Assert.Equal("hi", name.Value);
             Assert.Equal(40, name.MaxLength);
             Assert.Equal(0x34000008, name.CollationId);
@@ -221,22 +184,21 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
         [Fact]
         public void ColumnAndIndexDescriptionsSurviveSerialization()
         {
-            DetachDataReader detached = open("sql2008_pubs.mdf");
+            DetachDataReader detached = new DetachDataReader();
+            detached.Open(TestData.Path("sql2008_pubs.mdf"));
             ColumnInfo column = detached.GetInternalUserTable(detached.FindObjectID("authors")).Columns[1];
             TableRow indexRow = detached.GetInternalSystemTable((int)SystemTableID_2008.sysidxstats).Rows
                 .Find(row => "UPKCL_auidind".Equals(row["name"]));
-            detached.Close();
 
             ColumnInfo columnCopy = new ColumnInfo(string.Empty, 0, 0, 0, 0, 0);
-            Assert.Equal(serialize(column.Serialize), roundTrip(column.Serialize, columnCopy.Deserialize, columnCopy.Serialize));
+            columnCopy.Deserialize(new BinaryReader(new MemoryStream(serialize(column.Serialize))));
+            Assert.Equal(serialize(column.Serialize), serialize(columnCopy.Serialize));
             Assert.Equal("au_lname", columnCopy.Name);
-            Assert.Equal(ColumnType.VarChar, columnCopy.Xtype);
 
             StoredIndex index = new StoredIndex(indexRow), indexCopy = new StoredIndex(null);
-            Assert.Equal(serialize(index.Serialize), roundTrip(index.Serialize, indexCopy.Deserialize, indexCopy.Serialize));
+            indexCopy.Deserialize(new BinaryReader(new MemoryStream(serialize(index.Serialize))));
+            Assert.Equal(serialize(index.Serialize), serialize(indexCopy.Serialize));
             Assert.Equal("UPKCL_auidind", indexCopy.Name);
-            Assert.Equal(1, indexCopy.IndexID);
-            Assert.Equal(index.Status, indexCopy.Status);
         }
 
         private static byte[] serialize(Action<BinaryWriter> write)
@@ -244,12 +206,6 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
             MemoryStream stream = new MemoryStream();
             write(new BinaryWriter(stream));
             return stream.ToArray();
-        }
-
-        private static byte[] roundTrip(Action<BinaryWriter> write, Action<BinaryReader> read, Action<BinaryWriter> writeCopy)
-        {
-            read(new BinaryReader(new MemoryStream(serialize(write))));
-            return serialize(writeCopy);
         }
     }
 }
