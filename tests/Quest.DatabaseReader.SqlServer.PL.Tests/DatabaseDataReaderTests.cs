@@ -33,6 +33,7 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
         [Theory]
         [InlineData("sql2008_pubs.mdf", 10)]
         [InlineData("sql2005_pubs.mdf", 9)]
+        [InlineData("sql2000_pubs.mdf", 8)]
         public void ReadsLiveDatabaseLikeTheDetachedFile(string file, int serverVersion)
         {
             DetachDataReader detached = new DetachDataReader();
