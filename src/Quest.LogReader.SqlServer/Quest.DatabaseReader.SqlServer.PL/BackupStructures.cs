@@ -73,14 +73,14 @@ namespace Quest.DatabaseReader.SqlServer.PL
 	}
 
 	/// <summary>
-	/// Server version.
+	/// Server version as stored in the SCIN record: build, minor, major.
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Pack = 1)]
 	public struct SQL_VERSION
 	{
-		public byte Major;
-		public byte Minor;
 		public UInt16 Build;
+		public byte Minor;
+		public byte Major;
 	}
 
 	/// <summary>
@@ -204,51 +204,82 @@ namespace Quest.DatabaseReader.SqlServer.PL
 	}
 
 	/// <summary>
-	/// A date as stored in the SCIN record.
+	/// MTF date: 5 bytes, most significant first: year 14 bits, month 4, day 5, hour 5, minute 6, second 6.
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Pack = 1)]
-	public struct SQL_DATETIME
+	public struct MTF_DATE_TIME
 	{
-		public Int32 Days;
-		public Int32 Ticks;
+		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
+		public byte[] Data;
 
 		public DateTime Value
 		{
-			get { return new System.Data.SqlTypes.SqlDateTime(Days, Ticks).Value; }
+			get
+			{
+				long value = 0;
+				for (int i = 0; i < 5; i++)
+					value = (value << 8) | Data[i];
+				if (value == 0)
+					return DateTime.MinValue;
+				return new DateTime((int)(value >> 26), (int)(value >> 22) & 0xF, (int)(value >> 17) & 0x1F,
+					(int)(value >> 12) & 0x1F, (int)(value >> 6) & 0x3F, (int)value & 0x3F);
+			}
 		}
 	}
 
 	/// <summary>
-	/// The SCIN record: the backup set's configuration.
+	/// The SCIN record after its SQL_HEADER: the backup set's configuration.
+	/// String addresses are offsets from the record's start (its SQL_HEADER).
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Pack = 1)]
 	public struct SQL_CONFIG_INFO
 	{
+		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 1)]
+		public byte[] Reserved1;
 		public SQL_BACKUP_TYPE BackupType;
-		public SQL_DATETIME BackupStartDate;
-		public SQL_LSN CheckpointLsn;
-		public Int32 CompatibilityLevel;
-		public SQL_LSN DatabaseBackupLsn;
-		public SQL_DATETIME DatabaseCreationDate;
-		public Int32 DatabaseID;
-		public MTF_TAPE_ADDRESS DatabaseName;
-		public Int32 DatabaseVersion;
+		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 14)]
+		public byte[] Reserved2;
+		public SQL_VERSION ServerVersion;
+		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
+		public byte[] Reserved3;
 		public SQL_LSN FirstLsn;
 		public SQL_LSN LastLsn;
+		public SQL_LSN CheckpointLsn;
+		public SQL_LSN DatabaseBackupLsn;
+		public MTF_DATE_TIME DatabaseCreationDate;
+		public MTF_DATE_TIME BackupStartDate;
+		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 9)]
+		public byte[] Reserved4;
+		public byte CompatibilityLevel;
+		public Int16 DatabaseID;
+		public Int16 DatabaseVersion;
+		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
+		public byte[] Reserved5;
+		public MTF_TAPE_ADDRESS DatabaseName;
 		public MTF_TAPE_ADDRESS ServerName;
-		public SQL_VERSION ServerVersion;
+		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 88)]
+		public byte[] Reserved6;
 		public GUID LastFullDatabaseBackup;
+		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
+		public byte[] Reserved7;
 		public GUID DatabaseFamilyID;
 	}
 
 	/// <summary>
-	/// The SFIN record: a file of the database.
+	/// The SFIN record after its SQL_HEADER: a file of the database.
+	/// String addresses are offsets from the record's start (its SQL_HEADER).
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Pack = 1)]
 	public struct SQL_FILE_INFO
 	{
-		public UInt32 FileType;
+		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 12)]
+		public byte[] Reserved1;
 		public UInt32 FileNumber;
+		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
+		public byte[] Reserved2;
+		public UInt32 FileType;
+		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+		public byte[] Reserved3;
 		public MTF_TAPE_ADDRESS LogicalName;
 		public MTF_TAPE_ADDRESS PhysicalName;
 	}

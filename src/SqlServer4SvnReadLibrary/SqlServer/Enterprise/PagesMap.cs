@@ -60,11 +60,11 @@ namespace Quest.DatabaseReader.SqlServer.PL
                 if (mapPageId <= 0)
                 {
                     mapPage = m_memory.AllocPage();
-                    map[mapPos] = mapPage.PageId;
+                    map[mapPos] = mapPage.PageId + 1; // 0 stands for no map page, and memory page 0 is a page
                 }
                 else
                 {
-                    mapPage = m_memory.ReadPage(mapPageId);
+                    mapPage = m_memory.ReadPage(mapPageId - 1);
                 }
                 int offset = (pageId.PageNo % c_pagesOnMapPage) * c_pageInfoSize;
                 DataReader.WriteInt16(mapPage.Data, offset, (ushort)streamId);
@@ -98,7 +98,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 
                 short streamId;
                 long streamOffset;
-                using (MemoryPage mapPage = m_memory.ReadPage(mapPageId))
+                using (MemoryPage mapPage = m_memory.ReadPage(mapPageId - 1))
                 {
                     int offset = (pageId.PageNo % c_pagesOnMapPage) * c_pageInfoSize;
                     streamId = (short)DataReader.ReadInt16(mapPage.Data, offset);
