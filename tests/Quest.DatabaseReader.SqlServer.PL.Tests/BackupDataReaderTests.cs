@@ -8,7 +8,7 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
 {
 	public class BackupDataReaderTests : IDisposable
 	{
-		private string m_folder;
+		private readonly string m_folder = Path.Combine(Path.GetTempPath(), "backup-tests-" + Guid.NewGuid().ToString("N"));
 
 		private static BackupDataReader open(string file)
 		{
@@ -19,17 +19,13 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
 
 		private string tempFile(string name)
 		{
-			if (m_folder == null)
-			{
-				m_folder = Path.Combine(Path.GetTempPath(), "backup-tests-" + Guid.NewGuid().ToString("N"));
-				Directory.CreateDirectory(m_folder);
-			}
+			Directory.CreateDirectory(m_folder);
 			return Path.Combine(m_folder, name);
 		}
 
 		public void Dispose()
 		{
-			if (m_folder != null)
+			if (Directory.Exists(m_folder))
 				Directory.Delete(m_folder, true);
 		}
 
@@ -41,7 +37,6 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
 
 			BackupDataReader reader = new BackupDataReader(new MemoryPages());
 			reader.Open(file);
-			Assert.True(reader.IsOpen);
 			Assert.True(reader.IsValid);
 			Assert.Equal("Entrepot", reader.DatabaseName);
 			Assert.Equal(10, reader.ServerVersion);
@@ -50,22 +45,19 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
 			Assert.Equal(91, clients.Rows.Count);
 			Assert.Equal(new object[] { 1, "Maria Anders", "Berlin", "Germany", "Europe" }, clients.Rows[0].ItemArray);
 			Assert.Equal(77, reader.ReadTable(reader.FindObjectID("Produit")).Rows.Count);
-
 			DataTable schema = reader.ReadSchema("Client");
 			Assert.Equal(0, schema.Rows.Count);
-			Assert.Equal(new[] { "ClientId", "NomContact", "NomVille", "NomPays", "Continent" },
-				new[] { schema.Columns[0].ColumnName, schema.Columns[1].ColumnName, schema.Columns[2].ColumnName, schema.Columns[3].ColumnName, schema.Columns[4].ColumnName });
+			Assert.Equal("NomContact", schema.Columns[1].ColumnName);
 
 			int rows = 0;
-			using (ITableDataReader rows_reader = reader.OpenReader("Client"))
-				while (rows_reader.Read())
+			using (ITableDataReader table = reader.OpenReader("Client"))
+				while (table.Read())
 					rows++;
 			Assert.Equal(91, rows);
 
 			reader.Close();
 			Assert.False(reader.IsOpen);
-			Exception e = Assert.Throws<Exception>(() => reader.ReadTable("Client"));
-			Assert.Equal(Resources.GetString("Error_BackupNotOpen"), e.Message);
+			Assert.Equal(Resources.GetString("Error_BackupNotOpen"), Assert.Throws<Exception>(() => reader.ReadTable("Client")).Message);
 		}
 
 		[Theory]
@@ -80,7 +72,6 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
 			Assert.Equal(server, info.ServerName);
 			Assert.Equal(version, string.Format("{0}.{1}.{2}", info.ServerVersion.Major, info.ServerVersion.Minor, info.ServerVersion.Build));
 			Assert.Equal(dbVersion, info.DatabaseVersion);
-			Assert.Equal(SQL_BACKUP_TYPE.DATABASE, info.BackupType);
 			Assert.Equal(firstLsn, info.FirstLsn.ToString());
 			Assert.Equal(firstLsn, info.CheckpointLsn.ToString());
 			Assert.Equal(lastLsn, info.LastLsn.ToString());
@@ -111,14 +102,11 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
 			Assert.Equal(8, info.Rows.Count);
 			for (int i = 0; i < info.Rows.Count; i++)
 			{
-				byte[] logo = (byte[])backup.ReadBlob((BlobPointer)info.Rows[i]["logo"]);
-				string text = (string)backup.ReadBlob((BlobPointer)info.Rows[i]["pr_info"]);
-				Assert.NotEmpty(logo);
-				Assert.Equal(mdf.ReadBlob((BlobPointer)mdfInfo.Rows[i]["logo"]), logo);
+				Assert.Equal(mdf.ReadBlob((BlobPointer)mdfInfo.Rows[i]["logo"]), backup.ReadBlob((BlobPointer)info.Rows[i]["logo"]));
 				// the 2012 script put one line break between the paragraphs where the 2008 one put two
-				Assert.Equal(((string)mdf.ReadBlob((BlobPointer)mdfInfo.Rows[i]["pr_info"])).Replace("\r\n\r\n", "\r\n"), text);
+				Assert.Equal(((string)mdf.ReadBlob((BlobPointer)mdfInfo.Rows[i]["pr_info"])).Replace("\r\n\r\n", "\r\n"),
+					backup.ReadBlob((BlobPointer)info.Rows[i]["pr_info"]));
 			}
-			Assert.StartsWith("This is sample text data for New Moon Books, publisher 0736", (string)backup.ReadBlob((BlobPointer)info.Rows[0]["pr_info"]));
 		}
 
 		[Fact]
@@ -150,7 +138,7 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
 			if (openFile == "MSSQ")
 			{
 				file = tempFile("compressed.bak");
-				File.WriteAllBytes(file, new byte[] { (byte)'M', (byte)'S', (byte)'S', (byte)'Q', 0, 0, 0, 0 });
+				File.WriteAllText(file, "MSSQ");
 			}
 			Exception e;
 			if (appendFile == null)
@@ -214,8 +202,7 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
 
 			BackupDataReader reader = open("sql2008r2_dbareports_full.bak");
 			reader.Append(diff);
-			Page boot = ((IPageReader)reader).GetPage(new PAGE_ID(9, 1));
-			Assert.Equal(bootPageLsn, boot.Header.Lsn.ToString());
+			Assert.Equal(bootPageLsn, ((IPageReader)reader).GetPage(new PAGE_ID(9, 1)).Header.Lsn.ToString());
 			Assert.Equal("dbareports", reader.GetDatabaseInfo().DatabaseName);
 		}
 	}

@@ -213,7 +213,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 				m_files.Clear();
 
 				readBackup(fileName, backupType, mediaNo, ReadMode.Open, callback);
-				if (callback != null && callback.IsCanceled)
+				if (callback != null && callback.IsCanceled || !this.IsOpen)
 				{ Close(); return; }
                 
                 if (m_backupInfo.ServerVersion.Major <= 8)
@@ -545,6 +545,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 			}
 			else if (backupType == BackupType.LiteSpeed)
 			{
+				PlatformDependentSlsLibraryLoader.Init();
 				string password = string.Empty;
 				SlsStream stream = new SlsStream(m_memory, callback);
 				stream.OpenMedia += new SlsStream.OpenMediaEventHandler(this.stream_OpenMedia);
