@@ -117,6 +117,7 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
 
 			Assert.Equal("28:94:1", reader.BackupInfo.LastLsn.ToString());
 			Assert.Equal("28:34:94", reader.BackupInfo.FirstLsn.ToString());
+			Assert.Equal(new Guid("cb87b478-291a-4010-9b29-a4a7c3088d58"), reader.BackupInfo.LastFullBackupID);
 			Assert.Equal(15, reader.ReadTable("Databases").Rows.Count);
 			DataRow instance = reader.ReadTable("SQLInfo").Rows[0];
 			Assert.Equal("SQL2008", instance[3]);

@@ -229,13 +229,14 @@ namespace Quest.DatabaseReader.SqlServer.PL
 
 	/// <summary>
 	/// The SCIN record after its SQL_HEADER: the backup set's configuration.
-	/// String addresses are offsets from the record's start (its SQL_HEADER).
+	/// String addresses are offsets from the record's start (its SQL_HEADER). From that start: backup type 0x09,
+	/// server version 0x18, LSNs 0x20, dates 0x48, compatibility level 0x5B, database id 0x5C, database version 0x5E,
+	/// names 0x68, last full backup 0xC8, family 0xE0 (the same in 2008 R2, 2012 and 2016 backups).
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Pack = 1)]
 	public struct SQL_CONFIG_INFO
 	{
-		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 1)]
-		public byte[] Reserved1;
+		public byte Reserved1;
 		public SQL_BACKUP_TYPE BackupType;
 		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 14)]
 		public byte[] Reserved2;
@@ -267,7 +268,8 @@ namespace Quest.DatabaseReader.SqlServer.PL
 
 	/// <summary>
 	/// The SFIN record after its SQL_HEADER: a file of the database.
-	/// String addresses are offsets from the record's start (its SQL_HEADER).
+	/// String addresses are offsets from the record's start (its SQL_HEADER). From that start: file number 0x14,
+	/// file type 0x1C (1 data, 2 log), logical and physical names 0x30.
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Pack = 1)]
 	public struct SQL_FILE_INFO
