@@ -4,14 +4,14 @@ using System.Runtime.InteropServices;
 namespace Quest.DatabaseReader.SqlServer.PL
 {
     /// <summary>
-    /// Index status bits (sysidxstats.status).
+    /// Index status bits (sysidxstats.status). IND_CLUST and IND_CREATE_STATS are not
+    /// stored there: IndexInfo sets them from the index id and from IND_INDEX.
     /// </summary>
     [Flags]
     public enum IndexStatus
     {
-        IND_DPKEYS = 0x1,
-        IND_INDEX = 0x2,
-        IND_CLUST = 0x4,
+        IND_INDEX = 0x1,
+        IND_DPKEYS = 0x4,
         IND_UNIQUE = 0x8,
         IND_PADINDEX = 0x10,
         IND_PRIMARY = 0x20,
@@ -19,9 +19,10 @@ namespace Quest.DatabaseReader.SqlServer.PL
         IND_HYPOTHETICAL = 0x100,
         IND_ROWLOCK = 0x200,
         IND_PAGELOCK = 0x400,
+        IND_STAT_AUTO_CRT = 0x2000,
         IND_CREATE_STATS = 0x10000,
-        IND_STAT_AUTO_CRT = 0x20000,
         IND_STAT_NORECOMP = 0x1000000,
+        IND_CLUST = 0x10000000,
     }
 
     /// <summary>
@@ -75,9 +76,9 @@ namespace Quest.DatabaseReader.SqlServer.PL
     /// </summary>
     public enum ClassType
     {
-        FK = 3,
-        FK_MULTI = 4,
-        RK_MULTI = 5,
+        FK = 27,
+        FK_MULTI = 28,
+        RK_MULTI = 29,
     }
 
     /// <summary>
