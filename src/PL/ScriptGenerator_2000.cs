@@ -127,7 +127,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             for (int i = 0; i < tupletype; i++)
             {
                 KEYINFO keyinfo = (KEYINFO)DataReader.ReadStruct(indexKeys, i * Marshal.SizeOf(typeof(KEYINFO)), typeof(KEYINFO));
-                if (keyinfo.KeyStatus == 1) continue;
+                if ((keyinfo.KeyStatus & 1) != 0) continue;
 
                 int coliid = keyinfo.Colid;
 

@@ -75,6 +75,9 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
             Assert.StartsWith("CREATE NONCLUSTERED INDEX [aunmind]" + NL +
                 "ON [dbo].[authors] ([au_lname] ASC, [au_fname] ASC)" + NL, index);
             Assert.Equal(index, generator.GetStatisticScript(authors, 2));
+            // the clustered key that a nonclustered index carries is no key of its own
+            Assert.StartsWith("CREATE NONCLUSTERED INDEX [auidind]" + NL + "ON [dbo].[titleauthor] ([au_id] ASC)" + NL,
+                generator.GetIndexScript(reader.FindObjectID("titleauthor"), 2));
             // none of these keys ignores duplicates, pads or stops recomputing its statistics
             Assert.DoesNotMatch(@"(IGNORE_DUP_KEY|PAD_INDEX|NORECOMPUTE)(?!=OFF)", pk + index);
             Assert.DoesNotContain("LOCKS=OFF", pk + index);

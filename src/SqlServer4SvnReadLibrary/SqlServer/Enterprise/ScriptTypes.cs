@@ -59,16 +59,21 @@ namespace Quest.DatabaseReader.SqlServer.PL
     }
 
     /// <summary>
-    /// An entry of sysindexes.keys (SQL Server 2000).
+    /// An entry of sysindexes.keys (SQL Server 2000): 32 bytes per key column. KeyStatus is 0 for
+    /// a key column, 1 for a column of the row locator that a nonclustered index adds, 3 for such a
+    /// column that is a key column too.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    [StructLayout(LayoutKind.Explicit, Size = 32)]
     public struct KEYINFO
     {
-        public byte Type;
-        public Int16 Offset;
-        public byte BitPos;
-        public Int16 KeyStatus;
+        [FieldOffset(16)]
         public Int16 Colid;
+        [FieldOffset(18)]
+        public Int16 Offset;
+        [FieldOffset(20)]
+        public byte BitPos;
+        [FieldOffset(30)]
+        public Int16 KeyStatus;
     }
 
     /// <summary>
