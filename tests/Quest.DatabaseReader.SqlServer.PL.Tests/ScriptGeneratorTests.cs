@@ -39,6 +39,7 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
         [Theory]
         [InlineData("sql2005_pubs.mdf", "[dbo].[id]", "SQL_Latin1_General_CP1_CI_AS")]
         [InlineData("sql2008_pubs.mdf", "[dbo].[id]", "Latin1_General_CI_AS")]
+        [InlineData("sql2012_pubs.bak", "[dbo].[id]", "SQL_Latin1_General_CP1_CI_AS")]
         public void TableScriptHasEveryColumnWithTypeCollationAndNullability(string file, string idType, string collation)
         {
             IDatabaseReader reader = open(file);
@@ -61,6 +62,7 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
         [Theory]
         [InlineData("sql2005_pubs.mdf")]
         [InlineData("sql2008_pubs.mdf")]
+        [InlineData("sql2012_pubs.bak")]
         public void KeyAndIndexScriptsNameTheirColumnsAndOptions(string file)
         {
             IDatabaseReader reader = open(file);
@@ -96,6 +98,7 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
         [Theory]
         [InlineData("sql2005_pubs.mdf")]
         [InlineData("sql2008_pubs.mdf")]
+        [InlineData("sql2012_pubs.bak")]
         public void ConstraintScriptsHoldTheirColumnsAndExpressions(string file)
         {
             IDatabaseReader reader = open(file);
@@ -123,6 +126,7 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
         [Theory]
         [InlineData("sql2005_pubs.mdf")]
         [InlineData("sql2008_pubs.mdf")]
+        [InlineData("sql2012_pubs.bak")]
         public void ModuleScriptsAreTheStoredTexts(string file)
         {
             IDatabaseReader reader = open(file);
@@ -144,6 +148,7 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
         [Theory]
         [InlineData("sql2005_pubs.mdf")]
         [InlineData("sql2008_pubs.mdf")]
+        [InlineData("sql2012_pubs.bak")]
         public void UserTypeScriptsGiveTheBaseType(string file)
         {
             IDatabaseReader reader = open(file);
