@@ -37,6 +37,7 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
         }
 
         [Theory]
+        [InlineData("sql2000_pubs.mdf", "[id]", "Chinese_PRC_CI_AS")]
         [InlineData("sql2005_pubs.mdf", "[dbo].[id]", "SQL_Latin1_General_CP1_CI_AS")]
         [InlineData("sql2008_pubs.mdf", "[dbo].[id]", "Latin1_General_CI_AS")]
         [InlineData("sql2012_pubs.bak", "[dbo].[id]", "SQL_Latin1_General_CP1_CI_AS")]
@@ -60,6 +61,7 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
         }
 
         [Theory]
+        [InlineData("sql2000_pubs.mdf")]
         [InlineData("sql2005_pubs.mdf")]
         [InlineData("sql2008_pubs.mdf")]
         [InlineData("sql2012_pubs.bak")]
@@ -96,6 +98,7 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
         }
 
         [Theory]
+        [InlineData("sql2000_pubs.mdf")]
         [InlineData("sql2005_pubs.mdf")]
         [InlineData("sql2008_pubs.mdf")]
         [InlineData("sql2012_pubs.bak")]
@@ -124,6 +127,7 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
         }
 
         [Theory]
+        [InlineData("sql2000_pubs.mdf")]
         [InlineData("sql2005_pubs.mdf")]
         [InlineData("sql2008_pubs.mdf")]
         [InlineData("sql2012_pubs.bak")]
@@ -146,6 +150,7 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
         }
 
         [Theory]
+        [InlineData("sql2000_pubs.mdf")]
         [InlineData("sql2005_pubs.mdf")]
         [InlineData("sql2008_pubs.mdf")]
         [InlineData("sql2012_pubs.bak")]
