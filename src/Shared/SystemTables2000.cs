@@ -9,25 +9,13 @@ namespace Quest.DatabaseReader.SqlServer.PL
     {
         #region column definitions
 
-        #region Sysfiles1Columns
-        private static ColumnInfo[] m_sysfiles1Columns;
-
+        /// <summary>
+        /// Gets the columns of the data file list: the same in SQL Server 2000 and 2005.
+        /// </summary>
         internal static ColumnInfo[] Sysfiles1ColumnsStatic
         {
-            get
-            {
-                if (m_sysfiles1Columns == null)
-                {
-                    m_sysfiles1Columns = new ColumnInfo[] {
-                        new ColumnInfo ("status",1,(int) PlSystemTypeCode.INT,1,4,4,0,10,0),
-                        new ColumnInfo ("fileid",2,(int) PlSystemTypeCode.SMALLINT,1,2,8,0,5,0),
-                        new ColumnInfo ("name",3,(int) PlSystemTypeCode.NAME,1,256,10,0,128,0),
-                        new ColumnInfo ("filename",4,(int) PlSystemTypeCode.NAME,1,520,266,0,260,0) };
-                }
-                return m_sysfiles1Columns;
-            }
+            get { return SystemTables2005.Sysfiles1ColumnsStatic; }
         }
-        #endregion
 
         #region SysobjectsColumns
         private static ColumnInfo[] m_sysobjectsColumns;
