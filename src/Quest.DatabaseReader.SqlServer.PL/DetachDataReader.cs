@@ -197,7 +197,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 				else
 					type = DbFileType.SecondaryData;
 
-				string originalName = Path.GetFileName(row["filename"].ToString().Trim());
+				string originalName = Path.GetFileName(row["filename"].ToString().Trim().Replace('\\', '/'));
 				string fileName = Path.Combine(dir, originalName);
 				DbFileInfo info = new DbFileInfo(id, type, row["name"].ToString(), originalName, fileName);
 				m_files.Add(info);

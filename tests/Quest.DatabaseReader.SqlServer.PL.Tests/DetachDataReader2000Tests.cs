@@ -35,6 +35,8 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
             Assert.Equal(8, pubs.ServerVersion);
             Assert.Equal(2, pubs.Files.Count);
             Assert.Equal(DbFileType.TransactionLog, pubs.Files[1].Type);
+            Assert.Equal("pubs_log.ldf", pubs.Files[1].OriginalName);
+            Assert.Equal(TestData.Path("pubs_log.ldf"), pubs.Files[1].FileName);
 
             Assert.Equal(pubs.FindObjectID("authors"), pubs.FindObjectID("dbo.authors"));
             DataTable authors = pubs.ReadTable("dbo.authors");

@@ -27,6 +27,8 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
             Assert.Equal(name, reader.DatabaseName);
             Assert.Equal(2, reader.Files.Count);
             Assert.Equal(DbFileType.TransactionLog, reader.Files[1].Type);
+            Assert.Equal("pubs_log.ldf", reader.Files[1].OriginalName);
+            Assert.Equal(TestData.Path("pubs_log.ldf"), reader.Files[1].FileName);
             Assert.Equal(reader.GetDatabaseInfo().DatabaseName, name);
 
             int id = reader.FindObjectID("authors");
