@@ -66,6 +66,8 @@ namespace Quest.DatabaseReader.SqlServer.PL
 			this.m_keyOffset	= source.m_keyOffset;
 			this.m_keyBitpos	= source.m_keyBitpos;
 			this.m_keyStatus = source.m_keyStatus;
+			this.m_identitySeed = source.m_identitySeed;
+			this.m_identityIncr = source.m_identityIncr;
 		}
 
 		/// <summary>

@@ -434,6 +434,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 				}
 			if (info == null)
 				throw new Exception(Resources.GetString("Error_PageNotFound", pageId.ToString()));
+			info.Open();
 
 			const int pageSize = 8192;
 			long offset = (long)pageId.PageNo * pageSize;

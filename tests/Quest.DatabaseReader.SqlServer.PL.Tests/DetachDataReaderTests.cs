@@ -164,6 +164,40 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
             Assert.Equal("White", authors.Rows[0]["au_lname"]);
         }
 
+        [Theory]
+        [InlineData("sql2005_pubs.mdf")]
+        [InlineData("sql2008_pubs.mdf")]
+        public void RowsetColumnsKeepTheIdentityOfTheSchemaColumn(string file)
+        {
+            DetachDataReader reader = open(file);
+            ColumnInfo jobId = reader.GetInternalUserTable(reader.FindObjectID("jobs")).Rows[0].FindColumn("job_id");
+            Assert.True(jobId.IsIdentity);
+            Assert.Equal(1, jobId.IdentitySeed);
+            Assert.Equal(1, jobId.IdentityIncr);
+        }
+
+        [Fact]
+        public void ReadsPagesOfTheFilesThatSysfiles1Lists()
+        {
+            // the file that sysfiles1 lists beside the primary file is opened when one of its pages is read
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            string mdf = Path.Combine(dir, "pubs.mdf");
+            File.Copy(TestData.Path("sql2008_pubs.mdf"), mdf);
+            File.Copy(mdf, Path.Combine(dir, "pubs_log.ldf"));
+            DetachDataReader reader = new DetachDataReader();
+            try
+            {
+                reader.Open(mdf);
+                Assert.Equal(PageType.BOOT_PAGE, ((IPageReader)reader).GetPage(new PAGE_ID(9, 2)).Header.Type);
+            }
+            finally
+            {
+                reader.Close();
+                Directory.Delete(dir, true);
+            }
+        }
+
         [Fact]
         public void ReportsErrorsWithTheLibrarysMessages()
         {
