@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using ColumnTypes = Quest.DatabaseReader.SqlServer.PL.ColumnType;
 
 namespace Quest.DatabaseReader.SqlServer.PL
 {
@@ -44,7 +43,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 // Int: Column_8 [56]Offset [0, 4]Length
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("InRestore", 2, (int)ColumnTypes.Int, 0, 4, -1), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("InRestore", 2, (int)ColumnType.Int, 0, 4, -1), out offset, out length)
                     && length == 4)
                 {
                     return (int)DataReader.ReadInt32(this.Data, offset);
@@ -62,7 +61,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 // GUID: Column_2 [36]Offset [0, 16]Length
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("BinfingID", 3, (int)ColumnTypes.UniqueIdentifier, 0, 16, -2), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("BinfingID", 3, (int)ColumnType.UniqueIdentifier, 0, 16, -2), out offset, out length)
                     && length == 16)
                 {
                     return new Guid(DataReader.ExtractBytes(this.Data, offset, length));
@@ -79,7 +78,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             get
             {
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("FileId", 4, (int)ColumnTypes.SmallInt, 0, 2, -3), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("FileId", 4, (int)ColumnType.SmallInt, 0, 2, -3), out offset, out length)
                     && length == 2)
                 {
                     return DataReader.ReadInt16(this.Data, offset);
@@ -97,7 +96,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 // SMALLINT: Column_1 [52]Off [0, 2]Length
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("FileGroupId", 5, (int)ColumnTypes.SmallInt, 0, 2, -4), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("FileGroupId", 5, (int)ColumnType.SmallInt, 0, 2, -4), out offset, out length)
                     && length == 2)
                 {
                     return DataReader.ReadInt16(this.Data, offset);
@@ -114,7 +113,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             get
             {
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("Size", 6, (int)ColumnTypes.Int, 0, 4, -5), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("Size", 6, (int)ColumnType.Int, 0, 4, -5), out offset, out length)
                     && length == 4)
                 {
                     return (int)DataReader.ReadInt32(this.Data, offset);
@@ -132,7 +131,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 // Int: Column_7 [56]Offset [0, 4]Length
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("MaxSize", 7, (int)ColumnTypes.Int, 0, 4, -6), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("MaxSize", 7, (int)ColumnType.Int, 0, 4, -6), out offset, out length)
                     && length == 4)
                 {
                     return (int)DataReader.ReadInt32(this.Data, offset);
@@ -150,7 +149,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 // Int: Column_6 [56]Offset [0, 4]Length
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("Growth", 8, (int)ColumnTypes.Int, 0, 4, -7), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("Growth", 8, (int)ColumnType.Int, 0, 4, -7), out offset, out length)
                     && length == 4)
                 {
                     return (int)DataReader.ReadInt32(this.Data, offset);
@@ -168,7 +167,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 // Int: Column_4 [56]Off [0, 4]Length(8 * 8byte)
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("Perf", 9, (int)ColumnTypes.Int, 0, 4, -8), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("Perf", 9, (int)ColumnType.Int, 0, 4, -8), out offset, out length)
                     && length == 4)
                 {
                     return (int)DataReader.ReadInt32(this.Data, offset);
@@ -186,7 +185,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 // LSN: Column_8 [173]Offset [0, 10]Length
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("BaskupLsn", 10, (int)ColumnTypes.Binary, 0, 10, -9), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("BaskupLsn", 10, (int)ColumnType.Binary, 0, 10, -9), out offset, out length)
                     && length == 10)
                 {
                     return (SQL_LSN)DataReader.ReadStruct(this.Data, offset, typeof(SQL_LSN));
@@ -204,7 +203,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 // LSN: Column_10 [173]Offset [0, 10]Length
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("FirstUpdateLsn", 11, (int)ColumnTypes.Binary, 0, 10, -10), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("FirstUpdateLsn", 11, (int)ColumnType.Binary, 0, 10, -10), out offset, out length)
                     && length == 10)
                 {
                     return (SQL_LSN)DataReader.ReadStruct(this.Data, offset, typeof(SQL_LSN));
@@ -222,7 +221,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 // LSN: Column_11 [173]Offset [0, 10]Length
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("FirstCreateIndexLsn", 12, (int)ColumnTypes.Binary, 0, 10, -11), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("FirstCreateIndexLsn", 12, (int)ColumnType.Binary, 0, 10, -11), out offset, out length)
                     && length == 10)
                 {
                     return (SQL_LSN)DataReader.ReadStruct(this.Data, offset, typeof(SQL_LSN));
@@ -240,7 +239,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 // LSN: Column_12 [173]Offset [0, 10]Length
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("FirstNonloggedUpdateLsn", 13, (int)ColumnTypes.Binary, 0, 10, -12), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("FirstNonloggedUpdateLsn", 13, (int)ColumnType.Binary, 0, 10, -12), out offset, out length)
                     && length == 10)
                 {
                     return (SQL_LSN)DataReader.ReadStruct(this.Data, offset, typeof(SQL_LSN));
@@ -258,7 +257,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 // INT: Column_5 [56]Offset [0, 4]Length
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("MinSize", 14, (int)ColumnTypes.Int, 0, 4, -13), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("MinSize", 14, (int)ColumnType.Int, 0, 4, -13), out offset, out length)
                     && length == 4)
                 {
                     return (int)DataReader.ReadInt32(this.Data, offset);
@@ -275,7 +274,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             get
             {
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("Status", 15, (int)ColumnTypes.Int, 0, 4, -14), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("Status", 15, (int)ColumnType.Int, 0, 4, -14), out offset, out length)
                     && length == 4)
                 {
                     return (DbFileStatus)(int)DataReader.ReadInt32(this.Data, offset);
@@ -293,7 +292,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 // INT: Column_4 [56]Offset [0, 4]Length
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("UserShrinkSize", 16, (int)ColumnTypes.Int, 0, 4, -15), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("UserShrinkSize", 16, (int)ColumnType.Int, 0, 4, -15), out offset, out length)
                     && length == 4)
                 {
                     return (int)DataReader.ReadInt32(this.Data, offset);
@@ -311,7 +310,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 // INT: Column_9 [56]Offset [0, 4]Length
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("SectorSize", 17, (int)ColumnTypes.Int, 0, 4, -16), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("SectorSize", 17, (int)ColumnType.Int, 0, 4, -16), out offset, out length)
                     && length == 4)
                 {
                     return (int)DataReader.ReadInt32(this.Data, offset);
@@ -332,7 +331,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 // LSN: Column_14 [173]Offset [0, 10]Length
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("MaxLsn", 18, (int)ColumnTypes.Binary, 0, 10, -17), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("MaxLsn", 18, (int)ColumnType.Binary, 0, 10, -17), out offset, out length)
                     && length == 10)
                 {
                     return (SQL_LSN)DataReader.ReadStruct(this.Data, offset, typeof(SQL_LSN));
@@ -350,7 +349,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 // LSN: Column_16 [173]Offset [0, 10]Length
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("FirstLsn", 20, (int)ColumnTypes.Binary, 0, 10, -19), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("FirstLsn", 20, (int)ColumnType.Binary, 0, 10, -19), out offset, out length)
                     && length == 10)
                 {
                     return (SQL_LSN)DataReader.ReadStruct(this.Data, offset, typeof(SQL_LSN));
@@ -368,7 +367,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 // LSN: Column_16 [173]Offset [0, 10]Length
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("FirstLsn", 21, (int)ColumnTypes.Binary, 0, 10, -20), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("FirstLsn", 21, (int)ColumnType.Binary, 0, 10, -20), out offset, out length)
                     && length == 10)
                 {
                     return (SQL_LSN)DataReader.ReadStruct(this.Data, offset, typeof(SQL_LSN));
@@ -389,7 +388,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 // LSN: Column_17 [173]Offset [0, 10]Length
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("DiffBaseLsn", 22, (int)ColumnTypes.Binary, 0, 10, -21), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("DiffBaseLsn", 22, (int)ColumnType.Binary, 0, 10, -21), out offset, out length)
                     && length == 10)
                 {
                     return (SQL_LSN)DataReader.ReadStruct(this.Data, offset, typeof(SQL_LSN));
@@ -408,7 +407,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 // GUID: Column_18 [36]Offset [0, 16]Length
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("DiffBaseGuid", 23, (int)ColumnTypes.UniqueIdentifier, 0, 16, -22), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("DiffBaseGuid", 23, (int)ColumnType.UniqueIdentifier, 0, 16, -22), out offset, out length)
                     && length == 16)
                 {
                     return new Guid(DataReader.ExtractBytes(this.Data, offset, length));

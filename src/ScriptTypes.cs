@@ -106,12 +106,12 @@ namespace Quest.DatabaseReader.SqlServer.PL
     /// </summary>
     public static class SystemObjectIndex
     {
-        public const int Object = 1;
-        public const int Index2000 = 2;
-        public const int Column = 3;
+        public const int Object = SystemTables.InternalTables.SysObjects;
+        public const int Index2000 = SystemTables.InternalTables.SysIndexes;
+        public const int Column = SystemTables.InternalTables.SysColumns;
         public const int UserType = 4;
         public const int Comment2000 = 6;
-        public const int Users = 10;
+        public const int Users = SystemTables.InternalTables.SysUsers;
         public const int References = 14;
     }
 }

@@ -92,7 +92,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
         {
             get;
         }
-        internal abstract DatabaseReader.SqlServer.PL.ColumnInfo[] Sysfiles1Columns
+        internal abstract ColumnInfo[] Sysfiles1Columns
         {
             get;
         }
@@ -755,7 +755,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
         {
             get { return (int)SystemTableID_2008.sysfiles1; }
         }
-        internal override DatabaseReader.SqlServer.PL.ColumnInfo[] Sysfiles1Columns
+        internal override ColumnInfo[] Sysfiles1Columns
         {
             get { return Sysfiles1ColumnsStatic; }
         }

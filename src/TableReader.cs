@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 
 using Quest.DatabaseReader.SqlServer.PL.Exceptions;
-using InternalLogger = Quest.Windows.Utils.Logger.Logger;
 
 namespace Quest.DatabaseReader.SqlServer.PL
 {
@@ -819,7 +818,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 
                 if (iam == null)
                 {
-                    throw new Quest.DatabaseReader.SqlServer.PL.Exceptions.NoDataException(
+                    throw new NoDataException(
                         Resources.GetString("Error_CannotReadPage", pageId));
                 }
 
