@@ -1009,7 +1009,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 			PAGE_ID expect_pageId = new PAGE_ID();
 			int group_pages_counter = 0;
 
-			for (long mqdaBegin = 2; mqdaBegin < (long)strHeader.Length; mqdaBegin += 0x2000)
+			for (long mqdaBegin = 2; mqdaBegin < (long)strHeader.Length; mqdaBegin += Page.Size)
 			{
 				if (stream is ICallbackSupport && (stream as ICallbackSupport).Callback != null && (stream as ICallbackSupport).Callback.IsCanceled) break;
 
@@ -1101,9 +1101,9 @@ namespace Quest.DatabaseReader.SqlServer.PL
 				if (!m_streams.TryGetValue(streamId, out stream))
 					return null;
         
-        	byte[] pageData = new byte[8192];
+        	byte[] pageData = new byte[Page.Size];
 	        stream.Seek(streamOffset, SeekOrigin.Begin);
-            if (stream.Read(pageData, 0, 8192) != 8192)
+            if (stream.Read(pageData, 0, Page.Size) != Page.Size)
                 return null;
 
 			return new Page(pageData);

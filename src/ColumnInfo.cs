@@ -138,7 +138,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 			m_name = name;
 			m_id = id;
 			m_xtype = (ColumnType)(byte)xtype;
-			m_status &= (ColumnStatus)~0x00000003;
+			m_status &= ~(ColumnStatus.CPM_NOTNULL | ColumnStatus.CPM_NOTRIM);
 			m_status |= (ColumnStatus)typestat;
 			m_lengthx = lengthx;
 			if ( m_lengthx > 0 &&
@@ -192,42 +192,42 @@ namespace Quest.DatabaseReader.SqlServer.PL
 			if ((colstat & 1) != 0)
 				m_status |= ColumnStatus.CPM_IDENTCOL;
 			else
-				m_status &= (ColumnStatus)~0x00000004;
+				m_status &= ~ColumnStatus.CPM_IDENTCOL;
 
 			if ((colstat & 2) != 0)
 				m_status |= ColumnStatus.CPM_ROWGUIDCOL;
 			else
-				m_status &= (ColumnStatus)~0x00000008;
+				m_status &= ~ColumnStatus.CPM_ROWGUIDCOL;
 
 			if ((colstat & 4) != 0)
 				m_status |= ColumnStatus.CPM_COMPUTED;
 			else
-				m_status &= (ColumnStatus)~0x00000010;
+				m_status &= ~ColumnStatus.CPM_COMPUTED;
 
 			if ((colstat & 8) != 0)
 				m_status |= ColumnStatus.CPM_ID_REPL;
 			else
-				m_status &= (ColumnStatus)~0x00010000;
+				m_status &= ~ColumnStatus.CPM_ID_REPL;
 
 			if ((colstat & 0x1000) != 0)
 				m_status |= ColumnStatus.CPM_REPLICAT;
 			else
-				m_status &= (ColumnStatus)~0x00020000;
+				m_status &= ~ColumnStatus.CPM_REPLICAT;
 
 			if ((colstat & 0x2000) != 0)
 				m_status |= ColumnStatus.CPM_NONSQSSUB;
 			else
-				m_status &= (ColumnStatus)~0x00040000;
+				m_status &= ~ColumnStatus.CPM_NONSQSSUB;
 
 			if ((colstat & 0x4000) != 0)
 				m_status |= ColumnStatus.CPM_MERGEREPL;
 			else
-				m_status &= (ColumnStatus)~0x00080000;
+				m_status &= ~ColumnStatus.CPM_MERGEREPL;
 
 			if ((colstat & 0x8000) != 0)
 				m_status |= ColumnStatus.CPM_REPLDTS;
 			else
-				m_status &= (ColumnStatus)~0x00100000;
+				m_status &= ~ColumnStatus.CPM_REPLDTS;
 
 			m_utype = Convert.ToInt32(row["xusertype"]);
 			m_defaultId = row["cdefault"] is System.DBNull ? 0 : Convert.ToInt32(row["cdefault"]);

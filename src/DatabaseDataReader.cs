@@ -364,7 +364,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                     cmd.CommandText = "DBCC TRACEON (3604)";
                     cmd.ExecuteNonQuery();
                     cmd.CommandText = string.Format("DBCC PAGE (N'{0}', {1}, {2}, 2) WITH TABLERESULTS", m_dbname.Replace("'", "''"), pageId.FileID, pageId.PageNo);
-                    byte[] data = new byte[8 * 1024];
+                    byte[] data = new byte[Page.Size];
                     using (SqlDataReader reader = cmd.ExecuteReader())
                     {
                         int offset = 0;

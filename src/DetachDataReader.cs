@@ -59,8 +59,8 @@ namespace Quest.DatabaseReader.SqlServer.PL
 					try
 					{
 						m_type = DbFileType.Unknown;
-						Byte[] buff=new Byte[8192];
-						m_stream.Read(buff, 0, 8192);
+						Byte[] buff=new Byte[Page.Size];
+						m_stream.Read(buff, 0, Page.Size);
 						Page page = new Page(buff);
 						if (page.Header.Type == PageType.FILEHEADER_PAGE)
 						{
@@ -132,7 +132,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 			Stream inputStream = File.OpenRead(fileName);
 			try
 			{
-				Byte[] buff = new Byte[8192];
+				Byte[] buff = new Byte[Page.Size];
 				if (inputStream.Read(buff, 0, buff.Length) == buff.Length)
 				{
 					Page page = new Page(buff);
@@ -436,7 +436,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 				throw new Exception(Resources.GetString("Error_PageNotFound", pageId.ToString()));
 			info.Open();
 
-			const int pageSize = 8192;
+			const int pageSize = Page.Size;
 			long offset = (long)pageId.PageNo * pageSize;
 			if (info.Stream.Seek(offset, SeekOrigin.Begin) != offset)
 				throw new Exception(Resources.GetString("Error_PageNotFound", pageId.ToString()));

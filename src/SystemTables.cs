@@ -141,10 +141,10 @@ namespace Quest.DatabaseReader.SqlServer.PL
                 if (m_sysfiles1Columns == null)
                 {
                     m_sysfiles1Columns = new ColumnInfo[] {
-                    new ColumnInfo("status", 1, 0x38, 1, 4, 4, 0, 10, 0),
-                    new ColumnInfo("fileid", 2, 0x34, 1, 2, 8, 0, 5, 0),
-                    new ColumnInfo("name", 3, 0xef, 3, 0x100, 10, 0, 0x80, 0),
-                    new ColumnInfo("filename", 4, 0xef, 3, 520, 0x10a, 0, 260, 0)
+                    new ColumnInfo("status", 1, (int)PlSystemTypeCode.INT, 1, 4, 4, 0, 10, 0),
+                    new ColumnInfo("fileid", 2, (int)PlSystemTypeCode.SMALLINT, 1, 2, 8, 0, 5, 0),
+                    new ColumnInfo("name", 3, (int)PlSystemTypeCode.NAME, 3, 0x100, 10, 0, 0x80, 0),
+                    new ColumnInfo("filename", 4, (int)PlSystemTypeCode.NAME, 3, 520, 0x10a, 0, 260, 0)
                     };
                 }
                 return m_sysfiles1Columns;
@@ -158,24 +158,24 @@ namespace Quest.DatabaseReader.SqlServer.PL
                 if (m_sysrowsetsColumns == null)
                 {
                     m_sysrowsetsColumns = new ColumnInfo[] {
-                    new ColumnInfo("rowsetid", 1, 0x7f, 1, 8, 4, 0, 0x13, 0, 1, 1, 0),
-                    new ColumnInfo("ownertype", 2, 0x30, 1, 1, 0x0c, 0, 3, 0),
-                    new ColumnInfo("idmajor", 3, 0x38, 1, 4, 13, 0, 10, 0),
-                    new ColumnInfo("idminor", 4, 0x38, 1, 4, 0x11, 0, 10, 0),
-                    new ColumnInfo("numpart", 5, 0x38, 1, 4, 0x15, 0, 10, 0),
-                    new ColumnInfo("status", 6, 0x38, 1, 4, 0x19, 0, 10, 0),
-                    new ColumnInfo("fgidfs", 7, 0x34, 1, 2, 0x1d, 0, 5, 0),
-                    new ColumnInfo("rcrows", 8, 0x7f, 1, 8, 0x1f, 0, 0x13, 0),
-                    new ColumnInfo("cmprlevel", 9, 0x30, 1, 1, 0x27, 0, 3, 0),
-                    new ColumnInfo("fillfact", 10, 0x30, 1, 1, 40, 0, 3, 0),
-                    new ColumnInfo("maxnullbit", 11, 0x34, 1, 2, 0x29, 0, 5, 0),
-                    new ColumnInfo("maxleaf", 12, 0x38, 1, 4, 0x2b, 0, 10, 0),
-                    new ColumnInfo("maxint", 13, 0x34, 1, 2, 0x2f, 0, 5, 0),
-                    new ColumnInfo("minleaf", 14, 0x34, 1, 2, 0x31, 0, 5, 0),
-                    new ColumnInfo("minint", 15, 0x34, 1, 2, 0x33, 0, 5, 0),
-                    new ColumnInfo("rsguid", 0x10, 0xa5, 0, 0x10, -1, 0, 0, 0),
-                    new ColumnInfo("lockres", 0x11, 0xa5, 0, 8, -2, 0, 0, 0),
-                    new ColumnInfo("dbfragid", 0x12, 0x38, 1, 4, 0x35, 0, 10, 0)
+                    new ColumnInfo("rowsetid", 1, (int)PlSystemTypeCode.BIGINT, 1, 8, 4, 0, 0x13, 0, 1, 1, 0),
+                    new ColumnInfo("ownertype", 2, (int)PlSystemTypeCode.TINYINT, 1, 1, 0x0c, 0, 3, 0),
+                    new ColumnInfo("idmajor", 3, (int)PlSystemTypeCode.INT, 1, 4, 13, 0, 10, 0),
+                    new ColumnInfo("idminor", 4, (int)PlSystemTypeCode.INT, 1, 4, 0x11, 0, 10, 0),
+                    new ColumnInfo("numpart", 5, (int)PlSystemTypeCode.INT, 1, 4, 0x15, 0, 10, 0),
+                    new ColumnInfo("status", 6, (int)PlSystemTypeCode.INT, 1, 4, 0x19, 0, 10, 0),
+                    new ColumnInfo("fgidfs", 7, (int)PlSystemTypeCode.SMALLINT, 1, 2, 0x1d, 0, 5, 0),
+                    new ColumnInfo("rcrows", 8, (int)PlSystemTypeCode.BIGINT, 1, 8, 0x1f, 0, 0x13, 0),
+                    new ColumnInfo("cmprlevel", 9, (int)PlSystemTypeCode.TINYINT, 1, 1, 0x27, 0, 3, 0),
+                    new ColumnInfo("fillfact", 10, (int)PlSystemTypeCode.TINYINT, 1, 1, 40, 0, 3, 0),
+                    new ColumnInfo("maxnullbit", 11, (int)PlSystemTypeCode.SMALLINT, 1, 2, 0x29, 0, 5, 0),
+                    new ColumnInfo("maxleaf", 12, (int)PlSystemTypeCode.INT, 1, 4, 0x2b, 0, 10, 0),
+                    new ColumnInfo("maxint", 13, (int)PlSystemTypeCode.SMALLINT, 1, 2, 0x2f, 0, 5, 0),
+                    new ColumnInfo("minleaf", 14, (int)PlSystemTypeCode.SMALLINT, 1, 2, 0x31, 0, 5, 0),
+                    new ColumnInfo("minint", 15, (int)PlSystemTypeCode.SMALLINT, 1, 2, 0x33, 0, 5, 0),
+                    new ColumnInfo("rsguid", 0x10, (int)PlSystemTypeCode.VARBINARY, 0, 0x10, -1, 0, 0, 0),
+                    new ColumnInfo("lockres", 0x11, (int)PlSystemTypeCode.VARBINARY, 0, 8, -2, 0, 0, 0),
+                    new ColumnInfo("dbfragid", 0x12, (int)PlSystemTypeCode.INT, 1, 4, 0x35, 0, 10, 0)
                     };
                 }
                 return m_sysrowsetsColumns;
@@ -188,20 +188,20 @@ namespace Quest.DatabaseReader.SqlServer.PL
                 if (m_sysrscolsColumns == null)
                 {
                     m_sysrscolsColumns = new ColumnInfo[] {
-                    new ColumnInfo("rsid", 1, 0x7f, 1, 8, 4, 0, 0x13, 0, 1, 1, 0),
-                    new ColumnInfo("rscolid", 2, 0x38, 1, 4, 0x0c, 0, 10, 0),
-                    new ColumnInfo("hbcolid", 3, 0x38, 1, 4, 0x10, 0, 10, 0, 2, 9, 0),
-                    new ColumnInfo("rcmodified", 4, 0x7f, 1, 8, 20, 0, 0x13, 0),
-                    new ColumnInfo("ti", 5, 0x38, 1, 4, 0x1c, 0, 10, 0),
-                    new ColumnInfo("cid", 6, 0x38, 1, 4, 0x20, 0, 10, 0),
-                    new ColumnInfo("ordkey", 7, 0x34, 1, 2, 0x24, 0, 5, 0),
-                    new ColumnInfo("maxinrowlen", 8, 0x34, 1, 2, 0x26, 0, 5, 0),
-                    new ColumnInfo("status", 9, 0x38, 1, 4, 40, 0, 10, 0),
-                    new ColumnInfo("offset", 10, 0x38, 1, 4, 0x2c, 0, 10, 0),
-                    new ColumnInfo("nullbit", 11, 0x38, 1, 4, 0x30, 0, 10, 0),
-                    new ColumnInfo("bitpos", 12, 0x34, 1, 2, 0x34, 0, 5, 0),
-                    new ColumnInfo("colguid", 13, 0xa5, 0, 0x10, -1, 0, 0, 0),
-                    new ColumnInfo("dbfragid", 14, 0x38, 1, 4, 0x36, 0, 10, 0)
+                    new ColumnInfo("rsid", 1, (int)PlSystemTypeCode.BIGINT, 1, 8, 4, 0, 0x13, 0, 1, 1, 0),
+                    new ColumnInfo("rscolid", 2, (int)PlSystemTypeCode.INT, 1, 4, 0x0c, 0, 10, 0),
+                    new ColumnInfo("hbcolid", 3, (int)PlSystemTypeCode.INT, 1, 4, 0x10, 0, 10, 0, 2, 9, 0),
+                    new ColumnInfo("rcmodified", 4, (int)PlSystemTypeCode.BIGINT, 1, 8, 20, 0, 0x13, 0),
+                    new ColumnInfo("ti", 5, (int)PlSystemTypeCode.INT, 1, 4, 0x1c, 0, 10, 0),
+                    new ColumnInfo("cid", 6, (int)PlSystemTypeCode.INT, 1, 4, 0x20, 0, 10, 0),
+                    new ColumnInfo("ordkey", 7, (int)PlSystemTypeCode.SMALLINT, 1, 2, 0x24, 0, 5, 0),
+                    new ColumnInfo("maxinrowlen", 8, (int)PlSystemTypeCode.SMALLINT, 1, 2, 0x26, 0, 5, 0),
+                    new ColumnInfo("status", 9, (int)PlSystemTypeCode.INT, 1, 4, 40, 0, 10, 0),
+                    new ColumnInfo("offset", 10, (int)PlSystemTypeCode.INT, 1, 4, 0x2c, 0, 10, 0),
+                    new ColumnInfo("nullbit", 11, (int)PlSystemTypeCode.INT, 1, 4, 0x30, 0, 10, 0),
+                    new ColumnInfo("bitpos", 12, (int)PlSystemTypeCode.SMALLINT, 1, 2, 0x34, 0, 5, 0),
+                    new ColumnInfo("colguid", 13, (int)PlSystemTypeCode.VARBINARY, 0, 0x10, -1, 0, 0, 0),
+                    new ColumnInfo("dbfragid", 14, (int)PlSystemTypeCode.INT, 1, 4, 0x36, 0, 10, 0)
                     };
                 }
                 return m_sysrscolsColumns;
@@ -214,18 +214,18 @@ namespace Quest.DatabaseReader.SqlServer.PL
                 if (m_sysallocunitsColumns == null)
                 {
                     m_sysallocunitsColumns = new ColumnInfo[] {
-                    new ColumnInfo("auid", 1, 0x7f, 1, 8, 4, 0, 0x13, 0, 1, 1, 0),
-                    new ColumnInfo("type", 2, 0x30, 1, 1, 0x0c, 0, 3, 0),
-                    new ColumnInfo("ownerid", 3, 0x7f, 1, 8, 13, 0, 0x13, 0),
-                    new ColumnInfo("status", 4, 0x38, 1, 4, 0x15, 0, 10, 0),
-                    new ColumnInfo("fgid", 5, 0x34, 1, 2, 0x19, 0, 5, 0),
-                    new ColumnInfo("pgfirst", 6, 0xad, 1, 6, 0x1b, 0, 0, 0),
-                    new ColumnInfo("pgroot", 7, 0xad, 1, 6, 0x21, 0, 0, 0),
-                    new ColumnInfo("pgfirstiam", 8, 0xad, 1, 6, 0x27, 0, 0, 0),
-                    new ColumnInfo("pcused", 9, 0x7f, 1, 8, 0x2d, 0, 0x13, 0),
-                    new ColumnInfo("pcdata", 10, 0x7f, 1, 8, 0x35, 0, 0x13, 0),
-                    new ColumnInfo("pcreserved", 11, 0x7f, 1, 8, 0x3d, 0, 0x13, 0),
-                    new ColumnInfo("dbfragid", 12, 0x38, 1, 4, 0x45, 0, 10, 0)
+                    new ColumnInfo("auid", 1, (int)PlSystemTypeCode.BIGINT, 1, 8, 4, 0, 0x13, 0, 1, 1, 0),
+                    new ColumnInfo("type", 2, (int)PlSystemTypeCode.TINYINT, 1, 1, 0x0c, 0, 3, 0),
+                    new ColumnInfo("ownerid", 3, (int)PlSystemTypeCode.BIGINT, 1, 8, 13, 0, 0x13, 0),
+                    new ColumnInfo("status", 4, (int)PlSystemTypeCode.INT, 1, 4, 0x15, 0, 10, 0),
+                    new ColumnInfo("fgid", 5, (int)PlSystemTypeCode.SMALLINT, 1, 2, 0x19, 0, 5, 0),
+                    new ColumnInfo("pgfirst", 6, (int)PlSystemTypeCode.PID, 1, 6, 0x1b, 0, 0, 0),
+                    new ColumnInfo("pgroot", 7, (int)PlSystemTypeCode.PID, 1, 6, 0x21, 0, 0, 0),
+                    new ColumnInfo("pgfirstiam", 8, (int)PlSystemTypeCode.PID, 1, 6, 0x27, 0, 0, 0),
+                    new ColumnInfo("pcused", 9, (int)PlSystemTypeCode.BIGINT, 1, 8, 0x2d, 0, 0x13, 0),
+                    new ColumnInfo("pcdata", 10, (int)PlSystemTypeCode.BIGINT, 1, 8, 0x35, 0, 0x13, 0),
+                    new ColumnInfo("pcreserved", 11, (int)PlSystemTypeCode.BIGINT, 1, 8, 0x3d, 0, 0x13, 0),
+                    new ColumnInfo("dbfragid", 12, (int)PlSystemTypeCode.INT, 1, 4, 0x45, 0, 10, 0)
                     };
                 }
                 return m_sysallocunitsColumns;
@@ -238,22 +238,22 @@ namespace Quest.DatabaseReader.SqlServer.PL
                 if (m_syscolparsColumns == null)
                 {
                     m_syscolparsColumns = new ColumnInfo[] {
-                    new ColumnInfo("id", 1, 0x38, 1, 4, 4, 0, 10, 0, 1, 1, 0),
-                    new ColumnInfo("number", 2, 0x34, 1, 2, 8, 0, 5, 0, 2, 5, 0),
-                    new ColumnInfo("colid", 3, 0x38, 1, 4, 10, 0, 10, 0, 3, 7, 0),
-                    new ColumnInfo("name", 4, 0xe7, 0, 0x200, -1, 0, 0, 0),
-                    new ColumnInfo("xtype", 5, 0x30, 1, 1, 14, 0, 3, 0),
-                    new ColumnInfo("utype", 6, 0x38, 1, 4, 15, 0, 10, 0),
-                    new ColumnInfo("length", 7, 0x34, 1, 2, 0x13, 0, 5, 0),
-                    new ColumnInfo("prec", 8, 0x30, 1, 1, 0x15, 0, 3, 0),
-                    new ColumnInfo("scale", 9, 0x30, 1, 1, 0x16, 0, 3, 0),
-                    new ColumnInfo("collationid", 10, 0x38, 1, 4, 0x17, 0, 10, 0),
-                    new ColumnInfo("status", 11, 0x38, 1, 4, 0x1b, 0, 10, 0),
-                    new ColumnInfo("maxinrow", 12, 0x34, 1, 2, 0x1f, 0, 5, 0),
-                    new ColumnInfo("xmlns", 13, 0x38, 1, 4, 0x21, 0, 10, 0),
-                    new ColumnInfo("dflt", 14, 0x38, 1, 4, 0x25, 0, 10, 0),
-                    new ColumnInfo("chk", 15, 0x38, 1, 4, 0x29, 0, 10, 0),
-                    new ColumnInfo("idtval", 0x10, 0xa5, 0, 0x40, -2, 0, 0, 0)
+                    new ColumnInfo("id", 1, (int)PlSystemTypeCode.INT, 1, 4, 4, 0, 10, 0, 1, 1, 0),
+                    new ColumnInfo("number", 2, (int)PlSystemTypeCode.SMALLINT, 1, 2, 8, 0, 5, 0, 2, 5, 0),
+                    new ColumnInfo("colid", 3, (int)PlSystemTypeCode.INT, 1, 4, 10, 0, 10, 0, 3, 7, 0),
+                    new ColumnInfo("name", 4, (int)PlSystemTypeCode.SYSNAME, 0, 0x200, -1, 0, 0, 0),
+                    new ColumnInfo("xtype", 5, (int)PlSystemTypeCode.TINYINT, 1, 1, 14, 0, 3, 0),
+                    new ColumnInfo("utype", 6, (int)PlSystemTypeCode.INT, 1, 4, 15, 0, 10, 0),
+                    new ColumnInfo("length", 7, (int)PlSystemTypeCode.SMALLINT, 1, 2, 0x13, 0, 5, 0),
+                    new ColumnInfo("prec", 8, (int)PlSystemTypeCode.TINYINT, 1, 1, 0x15, 0, 3, 0),
+                    new ColumnInfo("scale", 9, (int)PlSystemTypeCode.TINYINT, 1, 1, 0x16, 0, 3, 0),
+                    new ColumnInfo("collationid", 10, (int)PlSystemTypeCode.INT, 1, 4, 0x17, 0, 10, 0),
+                    new ColumnInfo("status", 11, (int)PlSystemTypeCode.INT, 1, 4, 0x1b, 0, 10, 0),
+                    new ColumnInfo("maxinrow", 12, (int)PlSystemTypeCode.SMALLINT, 1, 2, 0x1f, 0, 5, 0),
+                    new ColumnInfo("xmlns", 13, (int)PlSystemTypeCode.INT, 1, 4, 0x21, 0, 10, 0),
+                    new ColumnInfo("dflt", 14, (int)PlSystemTypeCode.INT, 1, 4, 0x25, 0, 10, 0),
+                    new ColumnInfo("chk", 15, (int)PlSystemTypeCode.INT, 1, 4, 0x29, 0, 10, 0),
+                    new ColumnInfo("idtval", 0x10, (int)PlSystemTypeCode.VARBINARY, 0, 0x40, -2, 0, 0, 0)
                     };
                 }
                 return m_syscolparsColumns;
@@ -267,17 +267,17 @@ namespace Quest.DatabaseReader.SqlServer.PL
                 if (m_sysschobjsColumns == null)
                 {
                     m_sysschobjsColumns = new ColumnInfo[] {
-                    new ColumnInfo("id", 1, 0x38, 1, 4, 4, 0, 10, 0, 1, 1, 0),
-                    new ColumnInfo("name", 2, 0xe7, 1, 0x200, -1, 0, 0, 0),
-                    new ColumnInfo("nsid", 3, 0x38, 1, 4, 8, 0, 10, 0),
-                    new ColumnInfo("nsclass", 4, 0x30, 1, 1, 12, 0, 3, 0),
-                    new ColumnInfo("status", 5, 0x38, 1, 4, 13, 0, 10, 0),
-                    new ColumnInfo("type", 6, 0xaf, 1, 2, 0x11, 0, 0, 0),
-                    new ColumnInfo("pid", 7, 0x38, 1, 4, 0x13, 0, 10, 0),
-                    new ColumnInfo("pclass", 8, 0x30, 1, 1, 0x17, 0, 3, 0),
-                    new ColumnInfo("intprop", 9, 0x38, 1, 4, 0x18, 0, 10, 0),
-                    new ColumnInfo("created", 10, 0x3d, 1, 8, 0x1c, 0, 0x17, 3),
-                    new ColumnInfo("modified", 11, 0x3d, 1, 8, 0x24, 0, 0x17, 3)
+                    new ColumnInfo("id", 1, (int)PlSystemTypeCode.INT, 1, 4, 4, 0, 10, 0, 1, 1, 0),
+                    new ColumnInfo("name", 2, (int)PlSystemTypeCode.SYSNAME, 1, 0x200, -1, 0, 0, 0),
+                    new ColumnInfo("nsid", 3, (int)PlSystemTypeCode.INT, 1, 4, 8, 0, 10, 0),
+                    new ColumnInfo("nsclass", 4, (int)PlSystemTypeCode.TINYINT, 1, 1, 12, 0, 3, 0),
+                    new ColumnInfo("status", 5, (int)PlSystemTypeCode.INT, 1, 4, 13, 0, 10, 0),
+                    new ColumnInfo("type", 6, (int)PlSystemTypeCode.CHAR, 1, 2, 0x11, 0, 0, 0),
+                    new ColumnInfo("pid", 7, (int)PlSystemTypeCode.INT, 1, 4, 0x13, 0, 10, 0),
+                    new ColumnInfo("pclass", 8, (int)PlSystemTypeCode.TINYINT, 1, 1, 0x17, 0, 3, 0),
+                    new ColumnInfo("intprop", 9, (int)PlSystemTypeCode.INT, 1, 4, 0x18, 0, 10, 0),
+                    new ColumnInfo("created", 10, (int)PlSystemTypeCode.DATETIME, 1, 8, 0x1c, 0, 0x17, 3),
+                    new ColumnInfo("modified", 11, (int)PlSystemTypeCode.DATETIME, 1, 8, 0x24, 0, 0x17, 3)
                     };
                 }
                 return m_sysschobjsColumns;
@@ -290,14 +290,14 @@ namespace Quest.DatabaseReader.SqlServer.PL
                 if (m_sysclsobjsColumns == null)
                 {
                     m_sysclsobjsColumns = new ColumnInfo[] {
-                    new ColumnInfo("class", 1, 0x30, 1, 1, 4, 0, 3, 0, 1, 1, 0),
-                    new ColumnInfo("id", 2, 0x38, 1, 4, 5, 0, 10, 0, 2, 2, 0),
-                    new ColumnInfo("name", 3, 0xe7, 1, 0x200, -1, 0, 0, 0),
-                    new ColumnInfo("status", 4, 0x38, 1, 4, 9, 0, 10, 0),
-                    new ColumnInfo("type", 5, 0xaf, 1, 2, 13, 0, 0, 0),
-                    new ColumnInfo("intprop", 6, 0x38, 1, 4, 15, 0, 10, 0),
-                    new ColumnInfo("created", 7, 0x3d, 1, 8, 0x13, 0, 0x17, 3),
-                    new ColumnInfo("modified", 8, 0x3d, 1, 8, 0x1b, 0, 0x17, 3)
+                    new ColumnInfo("class", 1, (int)PlSystemTypeCode.TINYINT, 1, 1, 4, 0, 3, 0, 1, 1, 0),
+                    new ColumnInfo("id", 2, (int)PlSystemTypeCode.INT, 1, 4, 5, 0, 10, 0, 2, 2, 0),
+                    new ColumnInfo("name", 3, (int)PlSystemTypeCode.SYSNAME, 1, 0x200, -1, 0, 0, 0),
+                    new ColumnInfo("status", 4, (int)PlSystemTypeCode.INT, 1, 4, 9, 0, 10, 0),
+                    new ColumnInfo("type", 5, (int)PlSystemTypeCode.CHAR, 1, 2, 13, 0, 0, 0),
+                    new ColumnInfo("intprop", 6, (int)PlSystemTypeCode.INT, 1, 4, 15, 0, 10, 0),
+                    new ColumnInfo("created", 7, (int)PlSystemTypeCode.DATETIME, 1, 8, 0x13, 0, 0x17, 3),
+                    new ColumnInfo("modified", 8, (int)PlSystemTypeCode.DATETIME, 1, 8, 0x1b, 0, 0x17, 3)
                     };
                 }
                 return m_sysclsobjsColumns;
@@ -310,15 +310,15 @@ namespace Quest.DatabaseReader.SqlServer.PL
                 if (m_sysownersColumns == null)
                 {
                     m_sysownersColumns = new ColumnInfo[] {
-                    new ColumnInfo("id", 1, 0x38, 1, 4, 4, 0, 10, 0, 1, 1, 0),
-                    new ColumnInfo("name", 2, 0xe7, 1, 0x200, -1, 0, 0, 0),
-                    new ColumnInfo("type", 3, 0xaf, 1, 1, 8, 0, 0, 0),
-                    new ColumnInfo("sid", 4, 0xa5, 0, 0x55, -2, 0, 0, 0),
-                    new ColumnInfo("password", 5, 0xa5, 0, 0x100, -3, 0, 0, 0),
-                    new ColumnInfo("dfltsch", 6, 0xe7, 0, 0x200, -4, 0, 0, 0),
-                    new ColumnInfo("status", 7, 0x38, 1, 4, 9, 0, 10, 0),
-                    new ColumnInfo("created", 8, 0x3d, 1, 8, 13, 0, 0x17, 3),
-                    new ColumnInfo("modified", 9, 0x3d, 1, 8, 0x15, 0, 0x17, 3)
+                    new ColumnInfo("id", 1, (int)PlSystemTypeCode.INT, 1, 4, 4, 0, 10, 0, 1, 1, 0),
+                    new ColumnInfo("name", 2, (int)PlSystemTypeCode.SYSNAME, 1, 0x200, -1, 0, 0, 0),
+                    new ColumnInfo("type", 3, (int)PlSystemTypeCode.CHAR, 1, 1, 8, 0, 0, 0),
+                    new ColumnInfo("sid", 4, (int)PlSystemTypeCode.VARBINARY, 0, 0x55, -2, 0, 0, 0),
+                    new ColumnInfo("password", 5, (int)PlSystemTypeCode.VARBINARY, 0, 0x100, -3, 0, 0, 0),
+                    new ColumnInfo("dfltsch", 6, (int)PlSystemTypeCode.SYSNAME, 0, 0x200, -4, 0, 0, 0),
+                    new ColumnInfo("status", 7, (int)PlSystemTypeCode.INT, 1, 4, 9, 0, 10, 0),
+                    new ColumnInfo("created", 8, (int)PlSystemTypeCode.DATETIME, 1, 8, 13, 0, 0x17, 3),
+                    new ColumnInfo("modified", 9, (int)PlSystemTypeCode.DATETIME, 1, 8, 0x15, 0, 0x17, 3)
                     };
                 }
                 return m_sysownersColumns;
@@ -331,12 +331,12 @@ namespace Quest.DatabaseReader.SqlServer.PL
                 if (m_sysobjvaluesColumns == null)
                 {
                     m_sysobjvaluesColumns = new ColumnInfo[] {
-                    new ColumnInfo("valclass", 1, 0x30, 1, 1, 4, 0, 3, 0, 1, 1, 0),
-                    new ColumnInfo("objid", 2, 0x38, 1, 4, 5, 0, 10, 0, 2, 2, 0),
-                    new ColumnInfo("subobjid", 3, 0x38, 1, 4, 9, 0, 10, 0, 3, 6, 0),
-                    new ColumnInfo("valnum", 4, 0x38, 1, 4, 13, 0, 10, 0, 4, 10, 0),
-                    new ColumnInfo("value", 5, 0x62, 0, 0x1f50, -1, 0, 0, 0),
-                    new ColumnInfo("imageval", 6, 0xa5, 0, -1, -2, 0, 0, 0)
+                    new ColumnInfo("valclass", 1, (int)PlSystemTypeCode.TINYINT, 1, 1, 4, 0, 3, 0, 1, 1, 0),
+                    new ColumnInfo("objid", 2, (int)PlSystemTypeCode.INT, 1, 4, 5, 0, 10, 0, 2, 2, 0),
+                    new ColumnInfo("subobjid", 3, (int)PlSystemTypeCode.INT, 1, 4, 9, 0, 10, 0, 3, 6, 0),
+                    new ColumnInfo("valnum", 4, (int)PlSystemTypeCode.INT, 1, 4, 13, 0, 10, 0, 4, 10, 0),
+                    new ColumnInfo("value", 5, (int)PlSystemTypeCode.SQL_VARIANT, 0, 0x1f50, -1, 0, 0, 0),
+                    new ColumnInfo("imageval", 6, (int)PlSystemTypeCode.VARBINARY, 0, -1, -2, 0, 0, 0)
                     };
                 }
                 return m_sysobjvaluesColumns;
@@ -349,17 +349,17 @@ namespace Quest.DatabaseReader.SqlServer.PL
                 if (m_sysidxstatsColumns == null)
                 {
                     m_sysidxstatsColumns = new ColumnInfo[] {
-                    new ColumnInfo("id", 1, 0x38, 1, 4, 4, 0, 10, 0, 1, 1, 0),
-                    new ColumnInfo("indid", 2, 0x38, 1, 4, 8, 0, 10, 0, 2, 5, 0),
-                    new ColumnInfo("name", 3, 0xe7, 0, 0x200, -1, 0, 0, 0),
-                    new ColumnInfo("status", 4, 0x38, 1, 4, 12, 0, 10, 0),
-                    new ColumnInfo("intprop", 5, 0x38, 1, 4, 0x10, 0, 10, 0),
-                    new ColumnInfo("fillfact", 6, 0x30, 1, 1, 20, 0, 3, 0),
-                    new ColumnInfo("type", 7, 0x30, 1, 1, 0x15, 0, 3, 0),
-                    new ColumnInfo("tinyprop", 8, 0x30, 1, 1, 0x16, 0, 3, 0),
-                    new ColumnInfo("dataspace", 9, 0x38, 1, 4, 0x17, 0, 10, 0),
-                    new ColumnInfo("lobds", 10, 0x38, 1, 4, 0x1b, 0, 10, 0),
-                    new ColumnInfo("rowset", 11, 0x7f, 1, 8, 0x1f, 0, 0x13, 0)
+                    new ColumnInfo("id", 1, (int)PlSystemTypeCode.INT, 1, 4, 4, 0, 10, 0, 1, 1, 0),
+                    new ColumnInfo("indid", 2, (int)PlSystemTypeCode.INT, 1, 4, 8, 0, 10, 0, 2, 5, 0),
+                    new ColumnInfo("name", 3, (int)PlSystemTypeCode.SYSNAME, 0, 0x200, -1, 0, 0, 0),
+                    new ColumnInfo("status", 4, (int)PlSystemTypeCode.INT, 1, 4, 12, 0, 10, 0),
+                    new ColumnInfo("intprop", 5, (int)PlSystemTypeCode.INT, 1, 4, 0x10, 0, 10, 0),
+                    new ColumnInfo("fillfact", 6, (int)PlSystemTypeCode.TINYINT, 1, 1, 20, 0, 3, 0),
+                    new ColumnInfo("type", 7, (int)PlSystemTypeCode.TINYINT, 1, 1, 0x15, 0, 3, 0),
+                    new ColumnInfo("tinyprop", 8, (int)PlSystemTypeCode.TINYINT, 1, 1, 0x16, 0, 3, 0),
+                    new ColumnInfo("dataspace", 9, (int)PlSystemTypeCode.INT, 1, 4, 0x17, 0, 10, 0),
+                    new ColumnInfo("lobds", 10, (int)PlSystemTypeCode.INT, 1, 4, 0x1b, 0, 10, 0),
+                    new ColumnInfo("rowset", 11, (int)PlSystemTypeCode.BIGINT, 1, 8, 0x1f, 0, 0x13, 0)
                     };
                 }
                 return m_sysidxstatsColumns;
@@ -372,13 +372,13 @@ namespace Quest.DatabaseReader.SqlServer.PL
                 if (m_sysiscolsColumns == null)
                 {
                     m_sysiscolsColumns = new ColumnInfo[] {
-                    new ColumnInfo("idmajor", 1, 0x38, 1, 4, 4, 0, 10, 0, 1, 1, 0),
-                    new ColumnInfo("idminor", 2, 0x38, 1, 4, 8, 0, 10, 0, 2, 5, 0),
-                    new ColumnInfo("subid", 3, 0x38, 1, 4, 12, 0, 10, 0, 3, 9, 0),
-                    new ColumnInfo("status", 4, 0x38, 1, 4, 0x10, 0, 10, 0),
-                    new ColumnInfo("intprop", 5, 0x38, 1, 4, 20, 0, 10, 0),
-                    new ColumnInfo("tinyprop1", 6, 0x30, 1, 1, 0x18, 0, 3, 0),
-                    new ColumnInfo("tinyprop2", 7, 0x30, 1, 1, 0x19, 0, 3, 0)
+                    new ColumnInfo("idmajor", 1, (int)PlSystemTypeCode.INT, 1, 4, 4, 0, 10, 0, 1, 1, 0),
+                    new ColumnInfo("idminor", 2, (int)PlSystemTypeCode.INT, 1, 4, 8, 0, 10, 0, 2, 5, 0),
+                    new ColumnInfo("subid", 3, (int)PlSystemTypeCode.INT, 1, 4, 12, 0, 10, 0, 3, 9, 0),
+                    new ColumnInfo("status", 4, (int)PlSystemTypeCode.INT, 1, 4, 0x10, 0, 10, 0),
+                    new ColumnInfo("intprop", 5, (int)PlSystemTypeCode.INT, 1, 4, 20, 0, 10, 0),
+                    new ColumnInfo("tinyprop1", 6, (int)PlSystemTypeCode.TINYINT, 1, 1, 0x18, 0, 3, 0),
+                    new ColumnInfo("tinyprop2", 7, (int)PlSystemTypeCode.TINYINT, 1, 1, 0x19, 0, 3, 0)
                     };
                 }
                 return m_sysiscolsColumns;
@@ -391,19 +391,19 @@ namespace Quest.DatabaseReader.SqlServer.PL
                 if (m_sysscalartypesColumns == null)
                 {
                     m_sysscalartypesColumns = new ColumnInfo[] {
-                    new ColumnInfo("id", 1, 0x38, 1, 4, 4, 0, 10, 0, 1, 1, 0),
-                    new ColumnInfo("schid", 2, 0x38, 1, 4, 8, 0, 10, 0),
-                    new ColumnInfo("name", 3, 0xe7, 1, 0x200, -1, 0, 0, 0),
-                    new ColumnInfo("xtype", 4, 0x30, 1, 1, 12, 0, 3, 0),
-                    new ColumnInfo("length", 5, 0x34, 1, 2, 13, 0, 5, 0),
-                    new ColumnInfo("prec", 6, 0x30, 1, 1, 15, 0, 3, 0),
-                    new ColumnInfo("scale", 7, 0x30, 1, 1, 0x10, 0, 3, 0),
-                    new ColumnInfo("collationid", 8, 0x38, 1, 4, 0x11, 0, 10, 0),
-                    new ColumnInfo("status", 9, 0x38, 1, 4, 0x15, 0, 10, 0),
-                    new ColumnInfo("created", 10, 0x3d, 1, 8, 0x19, 0, 0x17, 3),
-                    new ColumnInfo("modified", 11, 0x3d, 1, 8, 0x21, 0, 0x17, 3),
-                    new ColumnInfo("dflt", 12, 0x38, 1, 4, 0x29, 0, 10, 0),
-                    new ColumnInfo("chk", 13, 0x38, 1, 4, 0x2d, 0, 10, 0)
+                    new ColumnInfo("id", 1, (int)PlSystemTypeCode.INT, 1, 4, 4, 0, 10, 0, 1, 1, 0),
+                    new ColumnInfo("schid", 2, (int)PlSystemTypeCode.INT, 1, 4, 8, 0, 10, 0),
+                    new ColumnInfo("name", 3, (int)PlSystemTypeCode.SYSNAME, 1, 0x200, -1, 0, 0, 0),
+                    new ColumnInfo("xtype", 4, (int)PlSystemTypeCode.TINYINT, 1, 1, 12, 0, 3, 0),
+                    new ColumnInfo("length", 5, (int)PlSystemTypeCode.SMALLINT, 1, 2, 13, 0, 5, 0),
+                    new ColumnInfo("prec", 6, (int)PlSystemTypeCode.TINYINT, 1, 1, 15, 0, 3, 0),
+                    new ColumnInfo("scale", 7, (int)PlSystemTypeCode.TINYINT, 1, 1, 0x10, 0, 3, 0),
+                    new ColumnInfo("collationid", 8, (int)PlSystemTypeCode.INT, 1, 4, 0x11, 0, 10, 0),
+                    new ColumnInfo("status", 9, (int)PlSystemTypeCode.INT, 1, 4, 0x15, 0, 10, 0),
+                    new ColumnInfo("created", 10, (int)PlSystemTypeCode.DATETIME, 1, 8, 0x19, 0, 0x17, 3),
+                    new ColumnInfo("modified", 11, (int)PlSystemTypeCode.DATETIME, 1, 8, 0x21, 0, 0x17, 3),
+                    new ColumnInfo("dflt", 12, (int)PlSystemTypeCode.INT, 1, 4, 0x29, 0, 10, 0),
+                    new ColumnInfo("chk", 13, (int)PlSystemTypeCode.INT, 1, 4, 0x2d, 0, 10, 0)
                     };
                 }
                 return m_sysscalartypesColumns;
@@ -416,12 +416,12 @@ namespace Quest.DatabaseReader.SqlServer.PL
                 if (m_syssingleobjrefsColumns == null)
                 {
                     m_syssingleobjrefsColumns = new ColumnInfo[] {
-                    new ColumnInfo("class", 1, 0x30, 1, 1, 4, 0, 3, 0, 2, 5, 0),
-                    new ColumnInfo("depid", 2, 0x38, 1, 4, 5, 0, 10, 0, 1, 1, 0),
-                    new ColumnInfo("depsubid", 3, 0x38, 1, 4, 9, 0, 10, 0, 3, 6, 0),
-                    new ColumnInfo("indepid", 4, 0x38, 1, 4, 13, 0, 10, 0),
-                    new ColumnInfo("indepsubid", 5, 0x38, 1, 4, 0x11, 0, 10, 0),
-                    new ColumnInfo("status", 6, 0x38, 1, 4, 0x15, 0, 10, 0)
+                    new ColumnInfo("class", 1, (int)PlSystemTypeCode.TINYINT, 1, 1, 4, 0, 3, 0, 2, 5, 0),
+                    new ColumnInfo("depid", 2, (int)PlSystemTypeCode.INT, 1, 4, 5, 0, 10, 0, 1, 1, 0),
+                    new ColumnInfo("depsubid", 3, (int)PlSystemTypeCode.INT, 1, 4, 9, 0, 10, 0, 3, 6, 0),
+                    new ColumnInfo("indepid", 4, (int)PlSystemTypeCode.INT, 1, 4, 13, 0, 10, 0),
+                    new ColumnInfo("indepsubid", 5, (int)PlSystemTypeCode.INT, 1, 4, 0x11, 0, 10, 0),
+                    new ColumnInfo("status", 6, (int)PlSystemTypeCode.INT, 1, 4, 0x15, 0, 10, 0)
                     };
                 }
                 return m_syssingleobjrefsColumns;
@@ -437,8 +437,8 @@ namespace Quest.DatabaseReader.SqlServer.PL
             m_root_sysallocunits = firstSysallocunits;
             // Go through sysallocunits and find the root pages of sysrowsets and sysrscols
             Table sysAllocUnits = GetInternalTable((int)SystemTableID_2008.sysallocunits);
-            long AllocUnitId_RowSets = DataReader.CreateAuid(5, 0);
-            long AllocUnitId_Columns = DataReader.CreateAuid(3, 0);
+            long AllocUnitId_RowSets = DataReader.CreateAuid((int)SystemTableID_2008.sysrowsets, 0);
+            long AllocUnitId_Columns = DataReader.CreateAuid((int)SystemTableID_2008.sysrscols, 0);
 
             foreach (TableRow row in sysAllocUnits.Rows)
             {

@@ -516,10 +516,10 @@ namespace Quest.DatabaseReader.SqlServer.PL
 
             Table allocunits = GetInternalTable ((int) SystemTableID_2005.sysallocunits);
 
-            long sysrowsetsAu = DataReader.CreateAuid (5, 0);
-            long syshobtcolumnsAu = DataReader.CreateAuid (13, 0);
-            long syshobtsAu = DataReader.CreateAuid (15, 0);
-            long sysrowsetcolumnsAu = DataReader.CreateAuid (4, 0);
+            long sysrowsetsAu = DataReader.CreateAuid ((int) SystemTableID_2005.sysrowsets, 0);
+            long syshobtcolumnsAu = DataReader.CreateAuid ((int) SystemTableID_2005.syshobtcolumns, 0);
+            long syshobtsAu = DataReader.CreateAuid ((int) SystemTableID_2005.syshobts, 0);
+            long sysrowsetcolumnsAu = DataReader.CreateAuid ((int) SystemTableID_2005.sysrowsetcolumns, 0);
             long au;
             
             foreach (TableRow row in allocunits.Rows) 
@@ -926,7 +926,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 
         public override int Sysfiles1ObjectId
         {
-            get { return 8; }
+            get { return (int) SystemTableID_2005.sysfiles1; }
         }
 
         internal override ColumnInfo[] Sysfiles1Columns
