@@ -423,9 +423,6 @@ namespace Quest.DatabaseReader.SqlServer.PL
             if (!this.IsValid)
                 throw new Exception(Resources.GetString("Error_BackupNotValid"));
 
-            DatabaseInfo dbInfo = this.GetDatabaseInfo();
-            int collationId = (dbInfo != null) ? dbInfo.CollationID : 0;
-
             return blobPointer.ReadByType(this);
         }
 

@@ -66,11 +66,11 @@ namespace Quest.DatabaseReader.SqlServer.PL
 				switch (ComplexColumnType)
 				{
 					case DBComplexColumnType.TextPointer:
-						if (m_link.Length >= 16) return (int)DataReader.ReadInt16(m_link, 14);
+						if (m_link.Length >= 16) return DataReader.ReadInt16(m_link, 14);
 						else return 0;
 
 					case DBComplexColumnType.BackPointer:
-						if (m_link.Length >= 10) return (int)DataReader.ReadInt16(m_link, 8);
+						if (m_link.Length >= 10) return DataReader.ReadInt16(m_link, 8);
 						else return 0;
 
 					default:
@@ -266,7 +266,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 		{
 			Int64 length = 0;
 			for (int i = 12; i < m_link.Length; i += 12)
-				length = (long)DataReader.ReadInt32(m_link, i);
+				length = DataReader.ReadInt32(m_link, i);
 
 			return length;
 		}

@@ -936,7 +936,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 			m_utype = reader.ReadInt16();
 			m_length = reader.ReadInt16();
 			m_lengthx = reader.ReadInt16();
-			m_offset = (short)reader.ReadInt16();
+			m_offset = reader.ReadInt16();
 			m_bitpos = reader.ReadInt16();
 			m_nullbit = reader.ReadInt16();
 			m_precision = reader.ReadInt16();

@@ -297,9 +297,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 
 		public static Int64 ReadInt(byte[] data, int offset, int length)
 		{
-			int code = length;
-
-			switch (code)
+			switch (length)
 			{
 				case 1: // tinyint
 					return data[offset];
@@ -668,7 +666,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 					return ReadFloat32(data, offset);
 
 				case ColumnType.Money: //Money
-					return (double)((Int64)ReadInt64(data, offset) / (double)10000);
+					return (Int64)ReadInt64(data, offset) / (double)10000;
 
 				case ColumnType.DateTime: // DateTime field
 					return ReadSqlDateTime(data, offset, 8);
@@ -752,7 +750,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 				}
 
 				case ColumnType.SmallMoney: // Small Money field
-					return (double)((Int32)ReadInt32(data, offset) / (double)10000);
+					return (Int32)ReadInt32(data, offset) / (double)10000;
 
 				case ColumnType.BigInt: // Bigint
 					return (Int64)ReadInt64(data, offset);

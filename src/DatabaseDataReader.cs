@@ -185,9 +185,8 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 return null;
             }
-            DBINFO dbinfo = (DBINFO)DataReader.ReadStruct((byte[])row.Data, row.Offset, typeof(DBINFO));
+            DBINFO dbinfo = (DBINFO)DataReader.ReadStruct(row.Data, row.Offset, typeof(DBINFO));
             DatabaseInfo result = new DatabaseInfo(dbinfo);
-            string name = result.DatabaseName;
             lock (m_connection)
             {
                 bool closeConnection = false;
@@ -271,7 +270,6 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 throw new Exception(Resources.GetString("Error_DbNotOpen"));
             }
-            DatabaseInfo info = GetDatabaseInfo();
             return blobPointer.ReadByType(this);
         }
 
@@ -304,8 +302,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                 throw new Exception(Resources.GetString("Error_DbNotOpen"));
             }
             Table table = TableReader.CreateTable(m_systemTables, objectId);
-            TableDataReaderEx tableReader = new TableDataReaderEx(m_systemTables, table, this, null, null);
-            return tableReader;
+            return new TableDataReaderEx(m_systemTables, table, this, null, null);
         }
 
         #endregion

@@ -159,8 +159,6 @@ namespace Quest.DatabaseReader.SqlServer.PL
 		{
             Table table;
 
-            var sysTab = SystemTables.FirstSysFiles1;
-
 		    switch (m_version)
 		    {
 		        case 7:
@@ -177,7 +175,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                     table = new Table(8, "sysfiles1", SystemTables2008.Sysfiles1ColumnsStatic);
 		            break;
 		    }
-            TableReader.ReadClusteredTable(this, table, table.Columns, sysTab);
+            TableReader.ReadClusteredTable(this, table, table.Columns, SystemTables.FirstSysFiles1);
 
 			DataTable dt = table.AsDataTable();
 
@@ -316,7 +314,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 				throw new Exception(Resources.GetString("Error_DbNotOpen"));
 
 			Table table = TableReader.CreateTable(m_systemTables, objectId);
-			TableReader.ReadTable((IPageReader)this, m_systemTables, table);
+			TableReader.ReadTable(this, m_systemTables, table);
 			return table.AsDataTable();
 		}
 
@@ -349,7 +347,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
         public Table GetInternalUserTable(int objectId)
 		{
 			Table table = TableReader.CreateTable(m_systemTables, objectId);
-			TableReader.ReadTable((IPageReader)this, m_systemTables, table);
+			TableReader.ReadTable(this, m_systemTables, table);
 			return table;
 		}
 

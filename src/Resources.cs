@@ -52,7 +52,6 @@ namespace Quest.DatabaseReader.SqlServer.PL
 				if (s_resourceHelper == null)
 				{
 					Assembly assem = Assembly.GetExecutingAssembly();
-					assem.GetManifestResourceNames();
 					s_resourceHelper = new Resources(assem, NameOfResource);
 				}
 				return s_resourceHelper;

@@ -591,8 +591,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                             throw new Exception(Resources.GetString("Error_InvalidObjectType"));
 
                         ColumnInfo[] columns = readColumns(systemTables, objectId, fullSchema);
-                        var table = new Table(objectId, row["name"].ToString(), columns);
-                        return table;
+                        return new Table(objectId, row["name"].ToString(), columns);
                     }
                 }
             }
@@ -624,8 +623,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                             throw new Exception(Resources.GetString("Error_InvalidObjectType"));
 
                         ColumnInfo[] columns = readColumns(systemTables, objectId, fullSchema);
-                        var table = new Table(objectId, row["name"].ToString(), columns);
-                        return table;
+                        return new Table(objectId, row["name"].ToString(), columns);
                     }
                 }
             }
