@@ -1024,14 +1024,14 @@ namespace Quest.DatabaseReader.SqlServer.PL
                         pg_head.PageID.FileID == expect_pageId.FileID && pg_head.PageID.PageNo == expect_pageId.PageNo + group_pages_counter)
                 {
                     // If reading all backups
-                    bool query = true;
+                    bool writePage = true;
                     if (m_readMode == ReadMode.Append)
                     {
                         Page page = ((IPageReader)this).GetPage(pg_head.PageID);
-                        query = (page == null || page.Header.Lsn < pg_head.Lsn); // Write page only if allready exists page has old LSN.
+                        writePage = (page == null || page.Header.Lsn < pg_head.Lsn); // Write page only if allready exists page has old LSN.
                     }
 
-                    if (query)
+                    if (writePage)
                     {
                         m_pagesMap.WritePage(pg_head.PageID, streamId, begPos + mqdaBegin);
                         m_pagesCache.CleanPage(pg_head.PageID);

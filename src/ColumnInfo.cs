@@ -114,13 +114,13 @@ namespace Quest.DatabaseReader.SqlServer.PL
 		/// <param name="precision">The precision of the column in bits</param>
 		/// <param name="scale">The number of digits to the right of the decimal point.</param>
 		/// <param name="keyId">The order the column appears in a key.</param>
-		/// <param name="keyOffest">The byte offset in the recod of a key value.</param>
+		/// <param name="keyOffset">The byte offset in the recod of a key value.</param>
 		/// <param name="keyBitpos">The bit offset in the record of a key value.</param>
 		public ColumnInfo(string name, int id, int xtype, int typestat, int lengthx, int offset, int bitpos, int precision, int scale
-			, int keyId, int keyOffest, int keyBitpos)
+			, int keyId, int keyOffset, int keyBitpos)
 		{
 			Init_Schema(name, id, xtype, typestat, lengthx, offset, bitpos, precision, scale);
-			Init_Key(keyId, keyOffest, keyBitpos);
+			Init_Key(keyId, keyOffset, keyBitpos);
 		}
 
 		/// <summary>
@@ -161,10 +161,10 @@ namespace Quest.DatabaseReader.SqlServer.PL
 		/// <summary>
 		/// Initialize the key properties.
 		/// </summary>
-		protected void Init_Key(int keyId, int keyOffest, int keyBitpos)
+		protected void Init_Key(int keyId, int keyOffset, int keyBitpos)
 		{
 			m_keyId = keyId;
-			m_keyOffset = keyOffest;
+			m_keyOffset = keyOffset;
 			m_keyBitpos = keyBitpos;
 		}
 

@@ -593,8 +593,8 @@ namespace Quest.DatabaseReader.SqlServer.PL
 
 			DateTime baseDate = default(DateTime);
 
-			DateTime dAtetimeValue = baseDate.AddDays(days).AddTicks(tvalue) + TimeSpan.FromMinutes(offsetMins);
-			DateTimeOffset value = new DateTimeOffset(dAtetimeValue, TimeSpan.FromMinutes(offsetMins));
+			DateTime dateTimeValue = baseDate.AddDays(days).AddTicks(tvalue) + TimeSpan.FromMinutes(offsetMins);
+			DateTimeOffset value = new DateTimeOffset(dateTimeValue, TimeSpan.FromMinutes(offsetMins));
 
 			return new DBDateTimeOffset(value, scale);
 		}

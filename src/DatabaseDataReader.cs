@@ -5,7 +5,7 @@ using System.Data.SqlClient;
 namespace Quest.DatabaseReader.SqlServer.PL
 {
     /// <summary>
-    /// Implementace DatabaseReader_Native_PL
+    /// Reads a database of a running server page by page through DBCC PAGE.
     /// </summary>
     public class DatabaseDataReader : IDatabaseReader, IPageReader, IRowReader
     {

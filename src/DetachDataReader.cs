@@ -202,7 +202,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 			}
 		}
 
-		public void Open(string primaryDataFile, params string[] seconaryDataFiles)
+		public void Open(string primaryDataFile, params string[] secondaryDataFiles)
 		{
 			Close();
 
@@ -232,10 +232,10 @@ namespace Quest.DatabaseReader.SqlServer.PL
                 else
                     m_version = 10;
 
-				if (seconaryDataFiles == null || seconaryDataFiles.Length == 0)
+				if (secondaryDataFiles == null || secondaryDataFiles.Length == 0)
 					ReadSecondaryFilesFromSysfiles1();
 				else
-					foreach (string fileName in seconaryDataFiles)
+					foreach (string fileName in secondaryDataFiles)
 					{
 						info = new DbFileInfo(fileName);
 						info.Open();

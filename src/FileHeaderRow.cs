@@ -61,7 +61,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 // GUID: Column_2 [36]Offset [0, 16]Length
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("BinfingID", 3, (int)ColumnType.UniqueIdentifier, 0, 16, -2), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("BindingID", 3, (int)ColumnType.UniqueIdentifier, 0, 16, -2), out offset, out length)
                     && length == 16)
                 {
                     return new Guid(DataReader.ExtractBytes(this.Data, offset, length));
@@ -185,7 +185,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 // LSN: Column_8 [173]Offset [0, 10]Length
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("BaskupLsn", 10, (int)ColumnType.Binary, 0, 10, -9), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("BackupLsn", 10, (int)ColumnType.Binary, 0, 10, -9), out offset, out length)
                     && length == 10)
                 {
                     return (SQL_LSN)DataReader.ReadStruct(this.Data, offset, typeof(SQL_LSN));
@@ -367,7 +367,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 // LSN: Column_16 [173]Offset [0, 10]Length
                 int offset = 0, length = 0;
-                if (GetColumnArea(new ColumnInfo("FirstLsn", 21, (int)ColumnType.Binary, 0, 10, -20), out offset, out length)
+                if (GetColumnArea(new ColumnInfo("CreateLsn", 21, (int)ColumnType.Binary, 0, 10, -20), out offset, out length)
                     && length == 10)
                 {
                     return (SQL_LSN)DataReader.ReadStruct(this.Data, offset, typeof(SQL_LSN));

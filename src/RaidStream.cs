@@ -160,13 +160,13 @@ namespace Quest.DatabaseReader.SqlServer.PL
         public override void Flush()
         {
             m_currentData = null;
-            foreach(List<MediaBlockInfo> item in m_medias)
+            foreach(List<MediaBlockInfo> media in m_medias)
             {
-                foreach(MediaBlockInfo stream in item)
+                foreach(MediaBlockInfo blockInfo in media)
                 {
-                    if (stream.Stream != null)
+                    if (blockInfo.Stream != null)
                     {
-                        stream.Stream.Flush();
+                        blockInfo.Stream.Flush();
                     }
                 }
             }
@@ -252,13 +252,13 @@ namespace Quest.DatabaseReader.SqlServer.PL
                     int readOffset = (int)(m_position % m_blockSize);
                     int readMedia = (int)(readBlock % m_medias.Count);
                     long readMediaBlock = readBlock / m_medias.Count;
-                    byte[] mbi = getDataBlock(readMedia, readMediaBlock);
+                    byte[] block = getDataBlock(readMedia, readMediaBlock);
                     int readCount = count - result;
                     if (readOffset + readCount > m_blockSize)
                     {
                         readCount = m_blockSize - readOffset;
                     }
-                    Array.Copy(mbi, readOffset, buffer, offset + result, readCount);
+                    Array.Copy(block, readOffset, buffer, offset + result, readCount);
                     result += readCount;
                     m_position += readCount;
                 }
@@ -277,17 +277,17 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 long blockOffset = mediaBlockIndex * m_blockSize;
                 long totalOffset = 0;
-                foreach (MediaBlockInfo stream in m_medias[mediaIndex])
+                foreach (MediaBlockInfo blockInfo in m_medias[mediaIndex])
                 {
-                    if (totalOffset + stream.Size > blockOffset)
+                    if (totalOffset + blockInfo.Size > blockOffset)
                     {
                         long endOffset = blockOffset - totalOffset;
                         m_currentData.Load(
                             mediaIndex, mediaBlockIndex,
-                            stream, endOffset);
+                            blockInfo, endOffset);
                         break;
                     }
-                    totalOffset += stream.Size;
+                    totalOffset += blockInfo.Size;
                 }
             }
             return m_currentData.Data;

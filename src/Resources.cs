@@ -34,14 +34,14 @@ namespace Quest.DatabaseReader.SqlServer.PL
 			return str;
 		}
 
-		public static string GetString(String Key)
+		public static string GetString(String key)
 		{
-			return Resource.getResString(Key);
+			return Resource.getResString(key);
 		}
 
-		public static string GetString(String Key, params object[] param)
+		public static string GetString(String key, params object[] param)
 		{
-			return string.Format(GetString(Key), param);
+			return string.Format(GetString(key), param);
 		}
 
 

@@ -99,7 +99,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
         }
         private List<TableRow> getAllIndexRow(int id)
         {
-            List<TableRow> Rows = new List<TableRow>();
+            List<TableRow> rows = new List<TableRow>();
 
             Table sysIndexTable = GetSystemTable(SystemObjectIndex.Index2000);
 
@@ -107,10 +107,10 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 int checkid = Convert.ToInt32(row["id"]);
                 if (checkid != id) continue;
-                Rows.Add(row);
+                rows.Add(row);
             }
 
-            return Rows;
+            return rows;
         }
         private List<ColumnInfo> getIndexKeys(TableRow sysindexesRow)
         {
@@ -121,19 +121,19 @@ namespace Quest.DatabaseReader.SqlServer.PL
             List<ColumnInfo> tableColumns = getTableColumns(id);
 
             List<ColumnInfo> indexColumns = new List<ColumnInfo>();
-            int tupletype = Convert.ToInt16(sysindexesRow["keycnt"]);
+            int keyCount = Convert.ToInt16(sysindexesRow["keycnt"]);
             byte[] indexKeys = (byte[])sysindexesRow["keys"];
 
-            for (int i = 0; i < tupletype; i++)
+            for (int i = 0; i < keyCount; i++)
             {
                 KEYINFO keyinfo = (KEYINFO)DataReader.ReadStruct(indexKeys, i * Marshal.SizeOf(typeof(KEYINFO)), typeof(KEYINFO));
                 if ((keyinfo.KeyStatus & 1) != 0) continue;
 
-                int coliid = keyinfo.Colid;
+                int colid = keyinfo.Colid;
 
                 foreach (ColumnInfo column in tableColumns)
                 {
-                    if (column.Id != coliid)
+                    if (column.Id != colid)
                         continue;
 
                     column.Init_2000_Key(i + 1, keyinfo);

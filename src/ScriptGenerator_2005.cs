@@ -266,24 +266,24 @@ namespace Quest.DatabaseReader.SqlServer.PL
             if (ckRow == null)
                 return string.Empty;
 
-            string ckekName = ckRow["name"].ToString().Trim();
+            string checkName = ckRow["name"].ToString().Trim();
             int status = Convert.ToInt32(ckRow["status"]);
-            string ckekValue = getSyscomment(chkid, 0);
+            string checkValue = getSyscomment(chkid, 0);
 
-            if (ckekValue == string.Empty || ckekValue == null)
+            if (checkValue == string.Empty || checkValue == null)
                 return string.Empty;
 
             StringBuilder ddlScpt = new StringBuilder();
 
             ddlScpt.Append("ALTER TABLE " + GetBracketName(schemaName, tableName));
             ddlScpt.Append(Environment.NewLine);
-            ddlScpt.Append("ADD CONSTRAINT " + GetBracketName(ckekName) + " CHECK");
+            ddlScpt.Append("ADD CONSTRAINT " + GetBracketName(checkName) + " CHECK");
 
             if ((status & 0x00000200) != 0)
                 ddlScpt.Append(" NOT FOR REPLICATION");
 
             ddlScpt.Append(Environment.NewLine);
-            ddlScpt.Append(ckekValue);
+            ddlScpt.Append(checkValue);
             ddlScpt.Append(Environment.NewLine);
 
             return ddlScpt.ToString();
@@ -751,20 +751,20 @@ namespace Quest.DatabaseReader.SqlServer.PL
             #endregion
 
             // 获取主表和被引用表信息
-            TableRow fktable = getObjectRow(id);
+            TableRow fkTableRow = getObjectRow(id);
 
-            if (fktable == null)
+            if (fkTableRow == null)
                 return string.Empty;
 
-            TableRow rktable = getObjectRow(Convert.ToInt32(rkRow["indepid"]));
+            TableRow rkTableRow = getObjectRow(Convert.ToInt32(rkRow["indepid"]));
 
-            if (rktable == null)
+            if (rkTableRow == null)
                 return string.Empty;
 
-            string fkTable = fktable["name"].ToString().Trim();
-            string fkSchema = getSchemaName(Convert.ToInt32(fktable["nsid"]));
-            string rkTable = rktable["name"].ToString().Trim();
-            string rkSchema = getSchemaName(Convert.ToInt32(rktable["nsid"]));
+            string fkTable = fkTableRow["name"].ToString().Trim();
+            string fkSchema = getSchemaName(Convert.ToInt32(fkTableRow["nsid"]));
+            string rkTable = rkTableRow["name"].ToString().Trim();
+            string rkSchema = getSchemaName(Convert.ToInt32(rkTableRow["nsid"]));
 
             // 获取主表、被引用表的列
             List<ColumnInfo> fkeyCols = getTableColumns(id);
@@ -773,24 +773,24 @@ namespace Quest.DatabaseReader.SqlServer.PL
             // 获取主表的外键列
             List<ForeignKey> keyNoInfos = new List<ForeignKey>();
 
-            foreach (TableRow rkrow in syscompdeps.Rows)
+            foreach (TableRow fkrow in syscompdeps.Rows)
             {
                 // 判断是否为外键
-                if (Convert.ToInt32(rkrow["depid"]) == keyid &&
-                    Convert.ToInt32(rkrow["class"]) == (int)ClassType.FK_MULTI)
+                if (Convert.ToInt32(fkrow["depid"]) == keyid &&
+                    Convert.ToInt32(fkrow["class"]) == (int)ClassType.FK_MULTI)
                 {
-                    int keyNo = Convert.ToInt32(rkrow["depsubid"]);
-                    int fkeyId = Convert.ToInt32(rkrow["indepsubid"]);
+                    int keyNo = Convert.ToInt32(fkrow["depsubid"]);
+                    int fkeyId = Convert.ToInt32(fkrow["indepsubid"]);
                     int rkeyId = 0;
 
                     // 在同一个keyNo查找引用键列
-                    foreach (TableRow fkrow in syscompdeps.Rows)
+                    foreach (TableRow rkrow in syscompdeps.Rows)
                     {
-                        if (Convert.ToInt32(fkrow["depid"]) == keyid &&
-                            Convert.ToInt32(fkrow["depsubid"]) == keyNo &&
-                            Convert.ToInt32(fkrow["class"]) == (int)ClassType.RK_MULTI)
+                        if (Convert.ToInt32(rkrow["depid"]) == keyid &&
+                            Convert.ToInt32(rkrow["depsubid"]) == keyNo &&
+                            Convert.ToInt32(rkrow["class"]) == (int)ClassType.RK_MULTI)
                         {
-                            rkeyId = Convert.ToInt32(fkrow["indepsubid"]);
+                            rkeyId = Convert.ToInt32(rkrow["indepsubid"]);
                             break;
                         }
                     }

@@ -30,9 +30,9 @@ namespace Quest.DatabaseReader.SqlServer.PL
 
             if (m_callback != null)
             {
-                foreach (TableReader row in m_rowsets)
+                foreach (TableReader rowset in m_rowsets)
                 {
-                    int pages = row.GetAllPages().Count;
+                    int pages = rowset.GetAllPages().Count;
                     if (pages == 0)
                     {
                         m_totalPages++;

@@ -628,10 +628,10 @@ namespace Quest.DatabaseReader.SqlServer.PL
                 }
             }
 
-            var exc_ = new TableNotFoundException(objectId, systemTables);
-            InternalLogger.Logger.WriteError(exc_.GetDetailedInfo());
+            var exc = new TableNotFoundException(objectId, systemTables);
+            InternalLogger.Logger.WriteError(exc.GetDetailedInfo());
 
-            throw exc_;
+            throw exc;
         }
 
         /// <summary>
