@@ -437,17 +437,17 @@ namespace Quest.DatabaseReader.SqlServer.PL
             m_root_sysallocunits = firstSysallocunits;
             // Go through sysallocunits and find the root pages of sysrowsets and sysrscols
             Table sysAllocUnits = GetInternalTable((int)SystemTableID_2008.sysallocunits);
-            long AllocUnitId_RowSets = DataReader.CreateAuid((int)SystemTableID_2008.sysrowsets, 0);
-            long AllocUnitId_Columns = DataReader.CreateAuid((int)SystemTableID_2008.sysrscols, 0);
+            long sysrowsetsAu = DataReader.CreateAuid((int)SystemTableID_2008.sysrowsets, 0);
+            long sysrscolsAu = DataReader.CreateAuid((int)SystemTableID_2008.sysrscols, 0);
 
             foreach (TableRow row in sysAllocUnits.Rows)
             {
                 long id = (long)row[SysallocunitsColumns[0]];
-                if (id == AllocUnitId_RowSets)
+                if (id == sysrowsetsAu)
                 {
                     m_root_sysrowsets = (PAGE_ID)DataReader.ReadStruct((byte[])row["pgroot"], 0, typeof(PAGE_ID));
                 }
-                else if (id == AllocUnitId_Columns)
+                else if (id == sysrscolsAu)
                 {
                     m_root_sysrscols = (PAGE_ID)DataReader.ReadStruct((byte[])row["pgroot"], 0, typeof(PAGE_ID));
                 }
