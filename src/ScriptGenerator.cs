@@ -59,9 +59,9 @@ namespace Quest.DatabaseReader.SqlServer.PL
                 return table;
             }
 
-            if (item.IsAlive)
+            if (item.Target is Table cached)
             {
-                return (Table)item.Target;
+                return cached;
             }
 
             Table newtable = m_reader.GetInternalUserTable(id);

@@ -81,7 +81,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                     m_sysfiles1 = new WeakReference(tb);
                     return tb;
                 }
-                return ((Table)m_sysfiles1.Target);
+                return ((Table)m_sysfiles1.Target) ?? Sysfiles1;
             }
         }
         #endregion /* Tables */
@@ -481,7 +481,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                     m_sysallocunits = new WeakReference(tb);
                     return tb;
                 }
-                return ((Table)m_sysallocunits.Target);
+                return ((Table)m_sysallocunits.Target) ?? Sysallocunits;
             }
         }
 
@@ -498,7 +498,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                     m_sysrowsets = new WeakReference(tb);
                     return tb;
                 }
-                return ((Table)m_sysrowsets.Target);
+                return ((Table)m_sysrowsets.Target) ?? Sysrowsets;
             }
         }
 
@@ -515,7 +515,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                     m_sysrscols = new WeakReference(tb);
                     return tb;
                 }
-                return ((Table)m_sysrscols.Target);
+                return ((Table)m_sysrscols.Target) ?? Sysrscols;
             }
         }
 
@@ -532,7 +532,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                     m_sysschobjs = new WeakReference(tb);
                     return tb;
                 }
-                return ((Table)m_sysschobjs.Target);
+                return ((Table)m_sysschobjs.Target) ?? Sysschobjs;
             }
         }
 
@@ -548,7 +548,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                     m_sysclsobjs = new WeakReference(tb);
                     return tb;
                 }
-                return ((Table)m_sysclsobjs.Target);
+                return ((Table)m_sysclsobjs.Target) ?? Sysclsobjs;
             }
         }
 
@@ -564,7 +564,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                     m_syscolpars = new WeakReference(tb);
                     return tb;
                 }
-                return ((Table)m_syscolpars.Target);
+                return ((Table)m_syscolpars.Target) ?? Syscolpars;
             }
         }
 
@@ -581,7 +581,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                     m_sysidxstats = new WeakReference(tb);
                     return tb;
                 }
-                return ((Table)m_sysidxstats.Target);
+                return ((Table)m_sysidxstats.Target) ?? Sysidxstats;
             }
         }
 
@@ -597,7 +597,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                     m_sysiscols = new WeakReference(tb);
                     return tb;
                 }
-                return ((Table)m_sysiscols.Target);
+                return ((Table)m_sysiscols.Target) ?? Sysiscols;
             }
         }
 
@@ -614,7 +614,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                     m_sysobjvalues = new WeakReference(tb);
                     return tb;
                 }
-                return ((Table)m_sysobjvalues.Target);
+                return ((Table)m_sysobjvalues.Target) ?? Sysobjvalues;
             }
         }
 
@@ -632,7 +632,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                     m_sysscalartypes = new WeakReference(tb);
                     return tb;
                 }
-                return ((Table)m_sysscalartypes.Target);
+                return ((Table)m_sysscalartypes.Target) ?? Sysscalartypes;
             }
         }
 
@@ -650,7 +650,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                     m_syssingleobjrefs = new WeakReference(tb);
                     return tb;
                 }
-                return ((Table)m_syssingleobjrefs.Target);
+                return ((Table)m_syssingleobjrefs.Target) ?? Syssingleobjrefs;
             }
         }
 
@@ -666,7 +666,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                     m_sysowners = new WeakReference(tb);
                     return tb;
                 }
-                return ((Table)m_sysowners.Target);
+                return ((Table)m_sysowners.Target) ?? Sysowners;
             }
         }
 

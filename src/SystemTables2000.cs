@@ -210,7 +210,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 Table result;
                 if (m_sysindexes != null && m_sysindexes.IsAlive)
-                    result = (Table) m_sysindexes.Target;
+                    result = (Table) m_sysindexes.Target ?? Sysindexes;
                 else
                 {
                     result = new Table (InternalTables.SysIndexes, "sysindexes", SysindexesColumns);
@@ -230,7 +230,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 Table result;
                 if (m_sysobjects != null && m_sysobjects.IsAlive)
-                    result = (Table) m_sysobjects.Target;
+                    result = (Table) m_sysobjects.Target ?? Sysobjects;
                 else
                 {
                     result = new Table (InternalTables.SysObjects, "sysobjects", SysobjectsColumns);
@@ -250,7 +250,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 Table result;
                 if (m_syscolumns != null && m_syscolumns.IsAlive)
-                    result = (Table) m_syscolumns.Target;
+                    result = (Table) m_syscolumns.Target ?? Syscolumns;
                 else
                 {
                     result = new Table (InternalTables.SysColumns, "syscolumns", SyscolumnsColumns);
@@ -270,7 +270,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 Table result;
                 if (m_sysusers != null && m_sysusers.IsAlive)
-                    result = (Table) m_sysusers.Target;
+                    result = (Table) m_sysusers.Target ?? Sysusers;
                 else
                 {
                     result = new Table (InternalTables.SysUsers, "sysusers", SysusersColumns);

@@ -561,7 +561,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                 Table result;
 
                 if (m_sysallocunits != null && m_sysallocunits.IsAlive)
-                    result = (Table) m_sysallocunits.Target;
+                    result = (Table) m_sysallocunits.Target ?? Sysallocunits;
                 else 
                 {
                     result = new Table ((int) SystemTableID_2005.sysallocunits, "sysallocunits", SysallocunitsColumns);
@@ -582,7 +582,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 Table result;
                 if (m_sysrowsets != null && m_sysrowsets.IsAlive)
-                    result = (Table) m_sysrowsets.Target;
+                    result = (Table) m_sysrowsets.Target ?? Sysrowsets;
                 else 
                 {
                     result = new Table ((int) SystemTableID_2005.sysrowsets, "sysrowsets", SysrowsetsColumns);
@@ -602,7 +602,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 Table result;
                 if (m_syshobts != null && m_syshobts.IsAlive)
-                    result = (Table) m_syshobts.Target;
+                    result = (Table) m_syshobts.Target ?? Syshobts;
                 else 
                 {
                     result = new Table ((int) SystemTableID_2005.syshobts, "syshobts", SyshobtsColumns);
@@ -622,7 +622,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 Table result;
                 if (m_syshobtcolumns != null && m_syshobtcolumns.IsAlive)
-                    result = (Table) m_syshobtcolumns.Target;
+                    result = (Table) m_syshobtcolumns.Target ?? Syshobtcolumns;
                 else 
                 {
                     result = new Table ((int) SystemTableID_2005.syshobtcolumns, "syshobtcolumns", SyshobtcolumnsColumns);
@@ -642,7 +642,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 Table result;
                 if (m_sysrowsetcolumns != null && m_sysrowsetcolumns.IsAlive)
-                    result = (Table) m_sysrowsetcolumns.Target;
+                    result = (Table) m_sysrowsetcolumns.Target ?? Sysrowsetcolumns;
                 else 
                 {
                     result = new Table ((int) SystemTableID_2005.sysrowsetcolumns, "sysrowsetcolumns", SysrowsetcolumnsColumns);
@@ -662,7 +662,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 Table result;
                 if (m_sysschobjs != null && m_sysschobjs.IsAlive)
-                    result = (Table) m_sysschobjs.Target;
+                    result = (Table) m_sysschobjs.Target ?? Sysschobjs;
                 else 
                 {
                     result = new Table ((int) SystemTableID_2005.sysschobjs, "sysschobjs", SysschobjsColumns);
@@ -682,7 +682,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 Table result;
                 if (m_sysclsobjs != null && m_sysclsobjs.IsAlive)
-                    result = (Table) m_sysclsobjs.Target;
+                    result = (Table) m_sysclsobjs.Target ?? Sysclsobjs;
                 else 
                 {
                     result = new Table ((int) SystemTableID_2005.sysclsobjs, "sysclsobjs", SysclsobjsColumns);
@@ -702,7 +702,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 Table result;
                 if (m_syscolpars != null && m_syscolpars.IsAlive)
-                    result = (Table) m_syscolpars.Target;
+                    result = (Table) m_syscolpars.Target ?? Syscolpars;
                 else 
                 {
                     result = new Table ((int) SystemTableID_2005.syscolpars, "syscolpars", SyscolparsColumns);
@@ -722,7 +722,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 Table result;
                 if (m_sysidxstats != null && m_sysidxstats.IsAlive)
-                    result = (Table) m_sysidxstats.Target;
+                    result = (Table) m_sysidxstats.Target ?? Sysidxstats;
                 else 
                 {
                     result = new Table ((int) SystemTableID_2005.sysidxstats, "sysidxstats", SysidxstatsColumns);
@@ -742,7 +742,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 Table result;
                 if (m_sysiscols != null && m_sysiscols.IsAlive)
-                    result = (Table) m_sysiscols.Target;
+                    result = (Table) m_sysiscols.Target ?? Sysiscols;
                 else 
                 {
                     result = new Table ((int) SystemTableID_2005.sysiscols, "sysiscols", SysiscolsColumns);
@@ -762,7 +762,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 Table result;
                 if (m_sysobjvalues != null && m_sysobjvalues.IsAlive)
-                    result = (Table) m_sysobjvalues.Target;
+                    result = (Table) m_sysobjvalues.Target ?? Sysobjvalues;
                 else 
                 {
                     result = new Table ((int) SystemTableID_2005.sysobjvalues, "sysobjvalues", SysobjvaluesColumns);
@@ -782,7 +782,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 Table result;
                 if (m_sysscalartypes != null && m_sysscalartypes.IsAlive)
-                    result = (Table) m_sysscalartypes.Target;
+                    result = (Table) m_sysscalartypes.Target ?? Sysscalartypes;
                 else 
                 {
                     result = new Table ((int) SystemTableID_2005.sysscalartypes, "sysscalartypes", SysscalartypesColumns);
@@ -802,7 +802,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 Table result;
                 if (m_syssingleobjrefs != null && m_syssingleobjrefs.IsAlive)
-                    result = (Table) m_syssingleobjrefs.Target;
+                    result = (Table) m_syssingleobjrefs.Target ?? Syssingleobjrefs;
                 else 
                 {
                     result = new Table ((int) SystemTableID_2005.syssingleobjrefs, "syssingleobjrefs", SyssingleobjrefsColumns);
@@ -822,7 +822,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
             {
                 Table result;
                 if (m_sysowners != null && m_sysowners.IsAlive)
-                    result = (Table) m_sysowners.Target;
+                    result = (Table) m_sysowners.Target ?? Sysowners;
                 else 
                 {
                     result = new Table ((int) SystemTableID_2005.sysowners, "sysowners", SysownersColumns);
