@@ -592,7 +592,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                                         if (ea.Cancel)
                                         {
                                             if (readMode == ReadMode.Open) this.Close();
-                                            break;
+                                            return;
                                         }
                                         if (ea.Password == string.Empty)
                                             throw new Exception(Resources.GetString("Error_BackupEncrypted"));

@@ -96,7 +96,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 		{
 			get
 			{
-				DBComplexColumnType type = (DBComplexColumnType)DataReader.ReadInt16(m_link, 0);
+				DBComplexColumnType type = ComplexColumnType;
 
 				switch (type)
 				{
@@ -124,7 +124,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 		//
 		public byte[] Read(IRowReader reader)
 		{
-			DBComplexColumnType type = (DBComplexColumnType)DataReader.ReadInt16(m_link, 0);
+			DBComplexColumnType type = ComplexColumnType;
 			switch (type)
 			{
 				case DBComplexColumnType.BlobRoot:
@@ -169,7 +169,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 
 		public long ReadSize(IRowReader reader)
 		{
-			DBComplexColumnType type = (DBComplexColumnType)DataReader.ReadInt16(m_link, 0);
+			DBComplexColumnType type = ComplexColumnType;
 			switch (type)
 			{
 				case DBComplexColumnType.BlobRoot:
@@ -193,7 +193,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 		//
 		public bool Write(IRowReader reader, Stream stream)
 		{
-			DBComplexColumnType type = (DBComplexColumnType)DataReader.ReadInt16(m_link, 0);
+			DBComplexColumnType type = ComplexColumnType;
 			switch (type)
 			{
 				case DBComplexColumnType.BlobRoot:

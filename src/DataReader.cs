@@ -32,7 +32,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 				return 0;
 
 			if (value.Trim().IndexOf(' ') > 0)
-				return Int64.Parse(value.Substring(0, value.Trim().IndexOf(' ')));
+				return Int64.Parse(value.Trim().Substring(0, value.Trim().IndexOf(' ')));
 			else
 				return Int64.Parse(value);
 		}
@@ -197,7 +197,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 		{
 			byte[] data = new byte[Marshal.SizeOf(type)];
 
-			stream.Read(data, 0, data.Length);
+			stream.ReadAtLeast(data, data.Length, false);
 
 			GCHandle gch = GCHandle.Alloc(data, GCHandleType.Pinned);
 

@@ -90,30 +90,25 @@ namespace Quest.DatabaseReader.SqlServer.PL
                     {
                         SqlCommand cmd = m_connection.CreateCommand();
                         cmd.CommandText = "EXEC master.dbo.xp_msver N'ProductVersion'";
-                        try
+                        using (SqlDataReader reader = cmd.ExecuteReader())
                         {
-                            using (SqlDataReader reader = cmd.ExecuteReader())
+                            if (reader.Read())
                             {
-                                if (reader.Read())
+                                string[] versionParts = reader["character_value"].ToString().Split('.');
+                                if (versionParts.Length > 0)
                                 {
-                                    string[] versionParts = reader["character_value"].ToString().Split('.');
-                                    if (versionParts.Length > 0)
-                                    {
-                                        m_version.Major = (byte)int.Parse(versionParts[0]);
-                                    }
-                                    if (versionParts.Length > 1)
-                                    {
-                                        m_version.Minor = (byte)int.Parse(versionParts[1]);
-                                    }
-                                    if (versionParts.Length > 2)
-                                    {
-                                        m_version.Build = (byte)int.Parse(versionParts[2]);
-                                    }
+                                    m_version.Major = (byte)int.Parse(versionParts[0]);
+                                }
+                                if (versionParts.Length > 1)
+                                {
+                                    m_version.Minor = (byte)int.Parse(versionParts[1]);
+                                }
+                                if (versionParts.Length > 2)
+                                {
+                                    m_version.Build = UInt16.Parse(versionParts[2]);
                                 }
                             }
                         }
-                        catch
-                        { }
                         if (this.ServerVersion <= 8)
                         {
                             m_systemTables = new SystemTables2000(this);

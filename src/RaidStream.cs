@@ -47,7 +47,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
                         throw new Exception(Resources.GetString("Error_InvalidBlockSize"));
                     }
                     m_stream.Position = m_offset + blockOffset;
-                    m_stream.Read(data, offset, size);
+                    m_stream.ReadExactly(data, offset, size);
                 }
             }
         }
@@ -81,9 +81,10 @@ namespace Quest.DatabaseReader.SqlServer.PL
 
             public void Load(int mediaIndex, long mediaBlockIndex, MediaBlockInfo blockInfo, long blockOffset)
             {
+                m_mediaIndex      = -1;
+                blockInfo.Read(blockOffset, m_data, 0, m_data.Length);
                 m_mediaIndex      = mediaIndex;
                 m_mediaBlockIndex = mediaBlockIndex;
-                blockInfo.Read(blockOffset, m_data, 0, m_data.Length);
             }
         }
         
@@ -288,6 +289,11 @@ namespace Quest.DatabaseReader.SqlServer.PL
                         break;
                     }
                     totalOffset += blockInfo.Size;
+                }
+                if (m_currentData.MediaIndex != mediaIndex ||
+                    m_currentData.MediaBlockIndex != mediaBlockIndex)
+                {
+                    throw new Exception(Resources.GetString("Error_InvalidBlockSize"));
                 }
             }
             return m_currentData.Data;

@@ -19,8 +19,8 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
 				Directory.Delete(m_folder, true);
 		}
 
-		// Writes sql2008r2_entrepot.bak as one media in the stand-in's format (stubs/LiteSpeed/SlsStream.cs).
-		private string writeLiteSpeed(string password)
+		// Writes sql2008r2_entrepot.bak as each of the given media in the stand-in's format (stubs/LiteSpeed/SlsStream.cs).
+		private string writeLiteSpeed(string password, int medias)
 		{
 			Directory.CreateDirectory(m_folder);
 			byte[] native = File.ReadAllBytes(TestData.Path("sql2008r2_entrepot.bak"));
@@ -33,7 +33,7 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
 			using (BinaryWriter writer = new BinaryWriter(File.Create(file)))
 			{
 				writer.Write(Encoding.Unicode.GetBytes("AB467008-8B95-12D1-92DB-"));
-				writer.Write(1);
+				writer.Write(medias);
 				writer.Write((byte)(password == null ? 0 : 1));
 				byte[] iv = null;
 				if (password != null)
@@ -49,11 +49,14 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
 						data = aes.EncryptCbc(data, iv);
 					}
 				}
-				writer.Write((long)native.Length);
-				writer.Write(data.Length);
-				if (iv != null)
-					writer.Write(iv);
-				writer.Write(data);
+				for (int media = 0; media < medias; media++)
+				{
+					writer.Write((long)native.Length);
+					writer.Write(data.Length);
+					if (iv != null)
+						writer.Write(iv);
+					writer.Write(data);
+				}
 			}
 			return file;
 		}
@@ -61,7 +64,7 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
 		[Fact]
 		public void ReadsLiteSpeedBackupAsTheNativeFile()
 		{
-			string file = writeLiteSpeed(null);
+			string file = writeLiteSpeed(null, 1);
 			Assert.Equal(BackupType.LiteSpeed, BackupDataReader.TestBackupType(file));
 
 			BackupDataReader native = new BackupDataReader(new MemoryPages());
@@ -112,8 +115,8 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
 		[InlineData(false, "wrong", "Error_InvalidPassword")]
 		public void AsksForThePasswordOfAnEncryptedBackup(bool callback, string answer, string error)
 		{
-			// answer null: the callback refuses, or the PasswordQuery event is cancelled
-			string file = writeLiteSpeed("s3cret");
+			// answer null: the callback refuses, or the PasswordQuery event is cancelled, and the second media is not asked for
+			string file = writeLiteSpeed("s3cret", answer == null ? 2 : 1);
 			BackupDataReader reader = new BackupDataReader(new MemoryPages());
 			int asked = 0;
 			reader.PasswordQuery += delegate(object sender, PasswordQueryEventArgs e)

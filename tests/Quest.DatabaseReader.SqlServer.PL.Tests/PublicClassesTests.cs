@@ -30,6 +30,18 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
             public void ShowWarning(string message) { }
         }
 
+        // Hands out at most three bytes a read, and fails once when asked to.
+        private class UnsteadyStream : MemoryStream
+        {
+            public bool Fail;
+            public UnsteadyStream(byte[] data) : base(data) { }
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                if (Fail) { Fail = false; throw new IOException(); }
+                return base.Read(buffer, offset, Math.Min(count, 3));
+            }
+        }
+
         private class StoredIndex : IndexInfo
         {
             public StoredIndex(TableRow row) { if (row != null) Init_2005(row); }
@@ -55,6 +67,10 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
             Assert.Equal(new[] { "BLOB_NO_RESTORE" }, callback.Queries);
             callback.Continue = false;
             Assert.Equal(Resources.GetString("Error_CannotRestoreBlob"), Assert.Throws<Exception>(() => lost["logo"]).Message);
+
+            BlobPointer empty = new BlobPointer(BlobPointerType.Image, 0, new byte[1]);
+            Assert.Equal(string.Empty, empty.PointerInfo);
+            Assert.Null(empty.Read(new NoRows()));
         }
 
         [Fact]
@@ -73,6 +89,38 @@ namespace Quest.DatabaseReader.SqlServer.PL.Tests
             Assert.Equal(4, raid.Read(buffer, 0, 4));
             Assert.Equal("BBCC", Encoding.ASCII.GetString(buffer, 0, 4));
             Assert.Equal(Resources.GetString("Error_InvalidBlockSize"), Assert.Throws<Exception>(() => raid.Write(0, new MemoryStream(new byte[8]), 0, 6)).Message);
+        }
+
+        [Fact]
+        public void RaidStreamLoadsWholeBlocksOrFails()
+        {
+            RaidStream raid = new RaidStream(4, 1);
+            raid.Open();
+            UnsteadyStream first = new UnsteadyStream(Encoding.ASCII.GetBytes("AAAA"));
+            raid.Write(0, first, 0, 4);
+            raid.Write(1, new MemoryStream(Encoding.ASCII.GetBytes("BBBBDDDD")), 0, 8);
+            byte[] buffer = new byte[8];
+            raid.Position = 0;
+            Assert.Equal(8, raid.Read(buffer, 0, 8));
+            Assert.Equal("AAAABBBB", Encoding.ASCII.GetString(buffer));
+
+            first.Fail = true;
+            raid.Position = 0;
+            Assert.Throws<IOException>(() => raid.Read(buffer, 0, 4));
+            Assert.Equal(4, raid.Read(buffer, 0, 4));
+            Assert.Equal("AAAA", Encoding.ASCII.GetString(buffer, 0, 4));
+
+            // the third block lies beyond the first media's one block
+            raid.Position = 8;
+            Assert.Equal(Resources.GetString("Error_InvalidBlockSize"), Assert.Throws<Exception>(() => raid.Read(buffer, 0, 4)).Message);
+        }
+
+        [Fact]
+        public void DataReaderParsesSizesAndReadsWholeStructs()
+        {
+            Assert.Equal(12, DataReader.GetIntPart(" 12 KB"));
+            PAGE_ID page = (PAGE_ID)DataReader.ReadStruct(new UnsteadyStream(new byte[] { 1, 2, 0, 0, 3, 0 }), typeof(PAGE_ID));
+            Assert.Equal(new PAGE_ID(0x201, 3), page);
         }
 
         [Fact]
