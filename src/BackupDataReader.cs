@@ -745,7 +745,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 		private uint readBlockType(Stream stream)
 		{
 			byte[] blockType = new byte[4];
-			stream.Read(blockType, 0, 4);
+			stream.ReadAtLeast(blockType, 4, false);
 			return DataReader.ReadInt32(blockType, 0);
 		}
 
@@ -877,7 +877,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 					if ((ulong)sqlHeader.Size < (ulong)Marshal.SizeOf(sqlHeader) || (ulong)sqlHeader.Size > strHeader.Length - readLeft)
 						throw new Exception(Resources.GetString("Error_UnrecognizedBackupStructure"));
 					byte[] data = new byte[sqlHeader.Size];
-					stream.Read(data, Marshal.SizeOf(sqlHeader), (int)sqlHeader.Size - Marshal.SizeOf(sqlHeader));
+					stream.ReadAtLeast(data.AsSpan(Marshal.SizeOf(sqlHeader)), data.Length - Marshal.SizeOf(sqlHeader), false);
 						
 					switch (sqlHeader.Type)
 					{
@@ -1011,7 +1011,7 @@ namespace Quest.DatabaseReader.SqlServer.PL
 				if (stream is ICallbackSupport && (stream as ICallbackSupport).Callback != null && (stream as ICallbackSupport).Callback.IsCanceled) break;
 
 				stream.Seek(begPos + mqdaBegin, SeekOrigin.Begin);
-				stream.Read(data, 0, data.Length);
+				stream.ReadAtLeast(data, data.Length, false);
 				PAGE_HEADER pg_head = (PAGE_HEADER)DataReader.ReadStruct(data, 0, typeof(PAGE_HEADER));
 
 				if (group_pages_counter == 0) 
